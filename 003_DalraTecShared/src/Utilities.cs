@@ -61,7 +61,7 @@ public static class JsonNumber
         return decimal.TryParse(normalized, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
     }
 
-    static bool TryRead(JToken? token, out decimal value)
+    public static bool TryRead(JToken? token, out decimal value)
     {
         value = 0m;
         if (token == null || token.Type == JTokenType.Null) return false;

@@ -58,11 +58,11 @@ public sealed class PhieuThuRule
 
     /// <summary>
     /// This is the cash variant of the receipt rule. It matches ToAccountingRule except that it
-    /// uses PhieuThu_TM and CashAccount.
+    /// uses PhieuThuTienMat and CashAccount.
     /// </summary>
     public AccountingRule ToCashReceiptRule() => new()
     {
-        VoucherType = VoucherType.PhieuThu_TM,
+        VoucherType = VoucherType.PhieuThuTienMat,
         DefaultTKNo = CashAccount,
         DefaultTKCo = DefaultTKCo,
         TaxAccount = OutputTaxAccount,

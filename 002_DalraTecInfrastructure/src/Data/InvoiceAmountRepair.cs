@@ -182,3 +182,6 @@ public static class InvoiceAmountRepair
         return fixedCount;
     }
 }
+
+/// <summary>How many headers, lines and tax rows RepairAsync rewrote.</summary>
+public sealed record InvoiceAmountRepairResult(int HeadersFixed, int LinesFixed, int TaxesFixed);

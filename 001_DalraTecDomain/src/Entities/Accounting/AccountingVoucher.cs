@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using DalraTec.Domain.Entities.Sales;
 
 namespace DalraTec.Domain.Entities.Accounting;
 
