@@ -1,6 +1,6 @@
 namespace DalraTec.Domain.Entities;
 
-/// <summary>Dòng sổ MISA — ánh xạ bảng MISA "Hóa đơn bán hàng", "Hóa đơn bán hàng (tổng hợp)" và "Hóa đơn mua vào".</summary>
+/// <summary>Dòng sổ EVBEVO — ánh xạ bảng EVBEVO "Hóa đơn bán hàng", "Hóa đơn bán hàng (tổng hợp)" và "Hóa đơn mua vào".</summary>
 public sealed class AccountingSnapshotLine : BaseEntity
 {
     // ── Identity & Voucher ───────────────────────────────────

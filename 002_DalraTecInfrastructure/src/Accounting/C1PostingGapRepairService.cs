@@ -24,7 +24,7 @@ public static class C1PostingGapRepairService
     /// never repaired here.
     /// </summary>
     public static bool CanRepair(C1PostingGap gap) =>
-        gap.Kind == C1PostingGapKind.MissingC1 &&
+        gap.Kind == C1PostingGapKind.C1 &&
         gap.VoucherCode == "06" &&
         gap.InvoiceNumber.Length == 0 &&
         gap.C1Code.Length > 0 &&

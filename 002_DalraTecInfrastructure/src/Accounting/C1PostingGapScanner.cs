@@ -71,7 +71,7 @@ public static class C1PostingGapScanner
                     amount,
                     exception) {
                         VoucherNumber = row.GetString("SOCT1").Trim(),
-                        Kind = reason is null ? C1PostingGapKind.InvalidC2 : C1PostingGapKind.MissingC1,
+                        Kind = reason is null ? C1PostingGapKind.C2 : C1PostingGapKind.C1,
                         C2Code = c2Code });
             }
         }

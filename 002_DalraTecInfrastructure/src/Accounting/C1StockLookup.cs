@@ -1,5 +1,4 @@
 using System.Globalization;
-using DalraTec.Infrastructure.C1Export;
 using DalraTec.Infrastructure.Dbf;
 
 namespace DalraTec.Infrastructure.Accounting;
@@ -547,7 +546,7 @@ public sealed class GroupedAccountingTemplate
     {
         // Only SalesByAccountUnit gets preset accounts. Every other voucher type starts with blank
         // accounts and C1 codes.
-        return type == Domain.Entities.Accounting.VoucherType.SalesByAccountUnit
+        return type == Domain.Entities.Accounting.VoucherType.PhieuChi
             ? new GroupedAccountingTemplate
             {
                 GoodsDebitAccount = "64227",

@@ -38,11 +38,11 @@ public sealed class CompanyAccountingSettings
 	/// </summary>
 	public GroupedAccountingTemplate GroupedTemplateFor(VoucherType type) => type switch
 	{
-		VoucherType.PurchaseInvoice => GroupedPurchase ?? GroupedAccountingTemplate.DefaultFor(type),
-		VoucherType.PurchaseReceiptNoInvoice => GroupedPurchaseReceipt ?? GroupedAccountingTemplate.DefaultFor(type),
+		VoucherType.PhieuChi => GroupedPurchase ?? GroupedAccountingTemplate.DefaultFor(type),
+		VoucherType.PhieuNhapKho => GroupedPurchaseReceipt ?? GroupedAccountingTemplate.DefaultFor(type),
 		_ => GroupedSales ?? GroupedAccountingTemplate.DefaultFor(type),
 	};
-	public LegalEntityType LegalEntityType { get; set; } = LegalEntityType.OneMemberLLC;
+	public LegalEntityType LegalEntityType { get; set; } = LegalEntityType.Company;
 	public List<C1AccountRequirement>? C1Requirements { get; set; }
 	public List<C1CodeNamingRule> C1CodeNamingRules { get; set; } = new();
 
@@ -179,15 +179,15 @@ public sealed class CompanyAccountingSettings
 		string? noTaxCode = purchase ? PurchaseNoTaxInvoiceTypeCode : SalesInvoiceTypeCode;
 		// For purchases, the credit account is PayableAccount for receipts without an invoice and
 		// CashAccount otherwise. For sales, the debit account is chosen in this order: the
-		// above-threshold account, then SalesDebitAccount, then cash for SalesCash and bank for
+		// above-threshold account, then SalesDebitAccount, then cash for PhieuThuTienMat and bank for
 		// the rest. With a threshold of 5,000,000, a total of exactly 5,000,000 already counts as
 		// above. A null total never does.
 		string requiredAccount = purchase
-			? rule.VoucherType == VoucherType.PurchaseReceiptNoInvoice ? PayableAccount : CashAccount
+			? rule.VoucherType == VoucherType.PhieuNhapKho ? PayableAccount : CashAccount
 			: salesInvoiceTotalAmount is decimal total && total >= SalesThreshold && !string.IsNullOrWhiteSpace(SalesDebitAccountAboveThreshold)
 				? SalesDebitAccountAboveThreshold.Trim()
 				: !string.IsNullOrWhiteSpace(SalesDebitAccount) ? SalesDebitAccount.Trim()
-				: rule.VoucherType == VoucherType.SalesCash ? CashAccount : BankAccount;
+				: rule.VoucherType == VoucherType.PhieuThuTienMat ? CashAccount : BankAccount;
 		return new AccountingRule
 		{
 			VoucherType = rule.VoucherType,
@@ -197,8 +197,8 @@ public sealed class CompanyAccountingSettings
 			TaxAccount = purchase ? InputTaxAccount : OutputTaxAccount,
 			InvoiceTypeCode = string.IsNullOrWhiteSpace(selectedCode) ? rule.InvoiceTypeCode : selectedCode.Trim(),
 			InvoiceTypeCodeNoTax = string.IsNullOrWhiteSpace(noTaxCode) ? rule.InvoiceTypeCodeNoTax : noTaxCode.Trim(),
-			InvoiceTypeSource = string.IsNullOrWhiteSpace(selectedCode) ? rule.InvoiceTypeSource : InvoiceTypeCodeSource.DbfCatalog,
-			InvoiceTypeNoTaxSource = string.IsNullOrWhiteSpace(noTaxCode) ? rule.InvoiceTypeNoTaxSource : InvoiceTypeCodeSource.DbfCatalog,
+			InvoiceTypeSource = string.IsNullOrWhiteSpace(selectedCode) ? rule.InvoiceTypeSource : InvoiceTypeCodeSource.CompanySettings,
+			InvoiceTypeNoTaxSource = string.IsNullOrWhiteSpace(noTaxCode) ? rule.InvoiceTypeNoTaxSource : InvoiceTypeCodeSource.CompanySettings,
 			GoodsRevenueAccount = GoodsRevenueAccount,
 			GoodsUnits = GoodsUnits.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
 		};

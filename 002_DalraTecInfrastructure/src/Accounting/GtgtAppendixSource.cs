@@ -3,7 +3,6 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using DalraTec.Infrastructure.Dbf;
-using DalraTec.Infrastructure.Local;
 using Microsoft.Data.Sqlite;
 
 namespace DalraTec.Infrastructure.Accounting;
@@ -107,7 +106,7 @@ public static class GtgtAppendixSource
                     r.GetString(1),
                     r.GetDecimal(2),
                     r.IsDBNull(3) ? null : r.GetDecimal(3),
-                    r.IsDBNull(4) ? null : r.GetDecimal(4))));
+                    r.IsDBNull(4) ? null : r.GetDecimal(4)) { SourceInvoiceHeaderId = r.GetInt64(9) }));
         }
         return ReconcileInvoiceTaxTotals(loaded);
     }

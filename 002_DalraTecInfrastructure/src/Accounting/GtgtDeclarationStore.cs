@@ -6,7 +6,6 @@ using System.Text.Json;
 
 namespace DalraTec.Infrastructure.Accounting;
 using DalraTec.Domain.Entities.Accounting;
-using DalraTec.Infrastructure.Local;
 
 /// <summary>
 /// Per-company store of the saved quarterly GTGT declarations. Saving a quarter carries its

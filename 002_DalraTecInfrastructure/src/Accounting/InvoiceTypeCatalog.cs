@@ -97,12 +97,12 @@ public sealed class InvoiceTypeCatalog
     }
 
     /// <summary>
-    /// Files are read only when at least one voucher is not KeToanKhac, so a batch of only those
+    /// Files are read only when at least one voucher is not PhieuXuatKho, so a batch of only those
     /// vouchers never touches dmhd or ps.
     /// </summary>
     public static void ValidateVouchers(string folder, string psPath, IReadOnlyList<AccountingVoucher> vouchers)
     {
-        var checkedVouchers = vouchers.Where(voucher => voucher.VoucherType != VoucherType.KeToanKhac).ToList();
+        var checkedVouchers = vouchers.Where(voucher => voucher.VoucherType != VoucherType.PhieuXuatKho).ToList();
         if (checkedVouchers.Count == 0)
         {
             return;

@@ -43,7 +43,7 @@ public sealed class MasterDataSyncService
         string mactu = string.IsNullOrWhiteSpace(voucherCode) ? type.ToMactu() : voucherCode.Trim();
 
         // Build idempotency lookup from PS.DBF: SOHD|XERI|MSTHUE|MACTU
-        var accountedKeys = LoadAccountedKeys(psPath, mactu);
+        var accountedKeys = LoadAccountedKeys(psPath);
 
         // Gaps are keyed by tax code, so several invoices from one partner collapse into a single
         // gap that collects all their ids.
@@ -75,7 +75,7 @@ public sealed class MasterDataSyncService
             {
                 gap = new MasterDataGap
                 {
-                    Kind = MasterDataKind.Customer,
+                    Kind = MasterDataKind.Dmdv,
                     Key = tax,
                     MaSoThue = tax,
                     DonVi = ResolveCustomerName(inv, type, nameAbbreviations),
@@ -94,7 +94,7 @@ public sealed class MasterDataSyncService
             {
                 // Step 2 skips vouchers already accounted and vouchers whose source invoice was
                 // not among the invoices checked above.
-                if (v.Status == VoucherStatus.AlreadyAccounted) continue;
+                if (v.Status == VoucherStatus.SkippedDuplicate) continue;
                 if (!report.EligibleInvoiceIds.Contains(v.SourceInvoiceHeaderId)) continue;
 
                 foreach (var ln in v.Lines)
@@ -123,7 +123,7 @@ public sealed class MasterDataSyncService
         var c1ByKey = new Dictionary<string, MasterDataGap>(StringComparer.OrdinalIgnoreCase);
         foreach (var v in vouchers)
         {
-            if (v.Status == VoucherStatus.AlreadyAccounted) continue;
+            if (v.Status == VoucherStatus.SkippedDuplicate) continue;
             foreach (var ln in v.Lines)
             {
                 AddC1GapIfNeeded(ln.TKNo, ln.C1No, ln, v, tkLookup, c1Existing, c1ByKey, report);
@@ -143,7 +143,7 @@ public sealed class MasterDataSyncService
         var rules = new Dictionary<string, UnitRule>(StringComparer.OrdinalIgnoreCase);
         foreach (var v in vouchers)
         {
-            if (v.Status == VoucherStatus.AlreadyAccounted || !v.VoucherType.IsPurchase())
+            if (v.Status == VoucherStatus.SkippedDuplicate || !v.VoucherType.IsPurchase())
                 continue;
             foreach (var ln in v.Lines)
             {
@@ -383,7 +383,7 @@ public sealed class MasterDataSyncService
 
     private static HashSet<string> LoadC1Existing(string c1Path) => LoadC1ExistingSet(c1Path);
 
-    private static HashSet<string> LoadAccountedKeys(string psPath, string mactu)
+    private static HashSet<string> LoadAccountedKeys(string psPath)
     {
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (!File.Exists(psPath)) return set;
@@ -392,7 +392,7 @@ public sealed class MasterDataSyncService
             // Deleted rows are skipped, so a deleted posting does not mark an invoice as
             // accounted.
             if (r.IsDeleted) continue;
-            set.Add(BuildIdempotencyKey(r.GetString("SOHD"), r.GetString("XERI"), r.GetString("MSTHUE"), mactu));
+            set.Add(BuildIdempotencyKey(r.GetString("SOHD"), r.GetString("XERI"), r.GetString("MSTHUE"), r.GetString("MACTU").Trim()));
         }
         return set;
     }

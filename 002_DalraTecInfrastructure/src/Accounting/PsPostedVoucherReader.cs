@@ -179,7 +179,7 @@ public static class PsPostedVoucherReader
             InvoiceTypeCode = ValueOr(first.GetString("MAHD"), generated.InvoiceTypeCode),
             InvoiceTypeSource = string.IsNullOrWhiteSpace(first.GetString("MAHD"))
                 ? generated.InvoiceTypeSource
-                : InvoiceTypeCodeSource.FromPs,
+                : InvoiceTypeCodeSource.Posted,
             DefaultInvoiceTypeCode = generated.DefaultInvoiceTypeCode,
             DefaultInvoiceTypeSource = generated.DefaultInvoiceTypeSource,
             InvoiceSymbol = ValueOr(first.GetString("XERI"), generated.InvoiceSymbol),
@@ -191,7 +191,7 @@ public static class PsPostedVoucherReader
             // Trust the already-posted DBF amounts — including rows split by tax category.
             VatIncludedInGoods = generated.VatIncludedInGoods && !psHasSplitTaxLines,
             PreviousHachToanCount = generated.PreviousHachToanCount,
-            Status = VoucherStatus.Accepted
+            Status = VoucherStatus.Reviewed
         };
         // Tax breakdowns are always copied from the generated voucher, even when posted amounts
         // replace the lines.
@@ -214,7 +214,7 @@ public static class PsPostedVoucherReader
             // This is true both when nothing matched and when the item name matched exactly. Only
             // a positional fallback match keeps the generated amount, and then only if posted
             // amounts are not forced.
-            var restoredExactLine = match is null || !match.Value.IsExactItemMatch;
+            var restoredExactLine = match is null || match.Value.IsExactItemMatch;
             var amount = restorePostedAmounts || restoredExactLine
                 ? record.GetDecimal("SOTIEN")
                 : source?.Amount ?? record.GetDecimal("SOTIEN");
@@ -342,10 +342,10 @@ public static class PsPostedVoucherReader
     private static VoucherType? VoucherTypeFromMactu(string? mactu)
         => mactu?.Trim() switch
         {
-            "01" => VoucherType.HoaDonGtgtBanHang,
-            "02" => VoucherType.PhieuNhap,
-            "05" => VoucherType.PhieuXuat,
-            "08" => VoucherType.HoaDonBanLe,
+            "01" => VoucherType.PhieuThuTienMat,
+            "02" => VoucherType.PhieuChi,
+            "05" => VoucherType.PhieuNhapKho,
+            "08" => VoucherType.PhieuThu,
             _ => null
         };
 

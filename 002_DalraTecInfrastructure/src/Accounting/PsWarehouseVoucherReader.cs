@@ -137,7 +137,7 @@ public static class PsWarehouseVoucherReader
 
         // Blank fields are kept, so the search text can contain repeated spaces.
         var search = string.Join(" ", lines
-            .SelectMany(r =>
+            .SelectMany<DbfRecord, string>(r =>
             [
                 r.GetString("SOHD"), r.GetString("XERI"),
                 r.GetString("MSTHUE"), r.GetString("HOTEN1"), r.GetString("HOTEN2"),

@@ -27,7 +27,7 @@ internal static class PurchaseInvoiceTypeCode
     public static string Normalize(AccountingVoucher voucher, string? code = null)
     {
         // An explicit classification overrides the tax-based heuristic.
-        if (voucher.InvoiceTypeSource != InvoiceTypeCodeSource.Unknown)
+        if (voucher.InvoiceTypeSource != InvoiceTypeCodeSource.Mapping)
             return code ?? voucher.InvoiceTypeCode;
 
         // Any non-zero tax counts, including negative amounts.

@@ -13,7 +13,7 @@ public sealed class VoucherCommitService
     {
         // Only Pending or Confirmed vouchers are written. Committed and Failed ones are skipped
         // and are not counted in the progress total.
-        var toCommit = vouchers.Where(v => v.Status == VoucherStatus.Pending || v.Status == VoucherStatus.Confirmed).ToList();
+        var toCommit = vouchers.Where(v => v.Status == VoucherStatus.Pending || v.Status == VoucherStatus.Reviewed).ToList();
         var psPath = Path.Combine(evbevoDataPath, $"ps{year}.DBF");
         if (!File.Exists(psPath)) throw new FileNotFoundException("File phát sinh chưa tồn tại: " + psPath);
         foreach (var voucher in toCommit)
@@ -28,7 +28,7 @@ public sealed class VoucherCommitService
         var postingCatalog = C2PostingCatalog.Load(evbevoDataPath, year);
         // This loops over the whole input, not only toCommit. If no confirmed mapping exists, it
         // throws before any file is locked, backed up or written.
-        foreach (var voucher in vouchers.Where(v => v.VoucherType == VoucherType.FinishedGoodsExport))
+        foreach (var voucher in vouchers.Where(v => v.VoucherType == VoucherType.PhieuXuatKho))
             voucher.MactuOverride = FinishedGoodsVoucherMapping.Resolve(evbevoDataPath, year)
                 ?? throw new InvalidOperationException("Chưa xác nhận mã chứng từ xuất kho thành phẩm cho 5112 trong danh mục năm đang ghi sổ.");
         var bookType = CompanyAccountingSettings.ResolveBookType(evbevoDataPath, year);
@@ -48,7 +48,7 @@ public sealed class VoucherCommitService
         // only when an incoming business code has no classification yet so a GTGT
         // chứng từ cannot turn a Bán COD code into a Hàng tháng type.
         foreach (var classification in toCommit
-            .Where(v => v.VoucherType != VoucherType.FinishedGoodsExport && v.Mactu != v.VoucherType.ToMactu())
+            .Where(v => v.VoucherType != VoucherType.PhieuXuatKho && v.Mactu != v.VoucherType.ToMactu())
             .Select(v => (v.Mactu, v.VoucherType))
             .Distinct())
         {
@@ -63,7 +63,7 @@ public sealed class VoucherCommitService
         // A newly learned posted sales code must remain explicit in the catalog,
         // otherwise the reference book silently loses those invoices.
         foreach (var mactu in toCommit
-            .Where(v => v.VoucherType == VoucherType.SaleCod || v.VoucherType == VoucherType.Monthly)
+            .Where(v => v.VoucherType == VoucherType.PhieuThuTienMat || v.VoucherType == VoucherType.PhieuThu)
             .Select(v => v.Mactu)
             .Distinct(StringComparer.OrdinalIgnoreCase))
         {
@@ -340,7 +340,7 @@ public sealed class VoucherCommitService
                 if (!string.IsNullOrWhiteSpace(v.SoCt1)) return v.SoCt1!;
                 return null;
             }
-            if (group.Key.VoucherType == VoucherType.FinishedGoodsExport)
+            if (group.Key.VoucherType == VoucherType.PhieuXuatKho)
             {
                 if (bookType == AccountingBookType.GeneralJournal)
                 {

@@ -97,7 +97,7 @@ public sealed class VoucherGenerationService
         var useNoTaxTypeCode = totalTax == 0m && !string.IsNullOrEmpty(rule.InvoiceTypeCodeNoTax);
         var voucherTypeCode = useNoTaxTypeCode ? rule.InvoiceTypeCodeNoTax : rule.InvoiceTypeCode;
         var voucherTypeCodeSource = useNoTaxTypeCode ? rule.InvoiceTypeNoTaxSource : rule.InvoiceTypeSource;
-        if (voucherTypeCodeSource == InvoiceTypeCodeSource.Raw)
+        if (voucherTypeCodeSource == InvoiceTypeCodeSource.Mapping)
             voucherTypeCode = PurchaseInvoiceTypeCode.Normalize(rule.VoucherType, voucherTypeCode, totalTax);
 
         var voucher = new AccountingVoucher
@@ -129,9 +129,9 @@ public sealed class VoucherGenerationService
         voucher.TaxBreakdowns.AddRange(taxBreakdowns);
         var description = BuildDescription(rule.VoucherType, inv);
         var creditCo = rule.VoucherType.IsPurchase() ? rule.CashOrReceivableAccount : rule.DefaultTKCo;
-        // Only PhieuKeToan vouchers let a company mapping by tax code replace the credit account.
+        // Only purchase vouchers let a company mapping by tax code replace the credit account.
         // The replacement applies to goods and tax lines alike.
-        if (rule.VoucherType == VoucherType.PhieuKeToan &&
+        if (rule.VoucherType.IsPurchase() &&
             companyCreditRules?.TryGet(customerTaxCode, out var mappedCreditTk) == true &&
             !string.IsNullOrWhiteSpace(mappedCreditTk))
         {
@@ -161,17 +161,17 @@ public sealed class VoucherGenerationService
                 if (companyRules != null && companyRules.TryGet(customerTaxCode, out var coMapped) && !string.IsNullOrEmpty(coMapped))
                 {
                     tkNo = coMapped;
-                    tkNoSource = TkSuggestionSource.FromCompanyMapping;
+                    tkNoSource = TkSuggestionSource.CompanyRule;
                 }
                 else if (psHistory != null && psHistory.TryGetAccount(itemName, out var historyTk) && !string.IsNullOrEmpty(historyTk))
                 {
                     tkNo = historyTk;
-                    tkNoSource = TkSuggestionSource.FromHistory;
+                    tkNoSource = TkSuggestionSource.History;
                 }
                 else
                 {
                     tkNo = rule.DefaultTKNo;
-                    tkNoSource = TkSuggestionSource.FromRule;
+                    tkNoSource = TkSuggestionSource.DefaultNoHistory;
                 }
             }
             else
@@ -210,7 +210,7 @@ public sealed class VoucherGenerationService
                         !string.IsNullOrEmpty(invoiceUnit) &&
                         !string.Equals(c1Unit.Trim(), invoiceUnit.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
-                        unitFlag = UnitFlag.UnknownUnit;
+                        unitFlag = UnitFlag.NeedsReview;
                     }
                 }
 

@@ -26,7 +26,7 @@ public static class DbfFileLock
         }
     }
 
-    public static void EnsureAllWritable(IEnumerable<string> paths)
+    public static void EnsureAllWritable(params IEnumerable<string> paths)
     {
         var locked = new List<string>();
         foreach (var path in paths)

@@ -28,7 +28,7 @@ public enum VoucherType
 /// </summary>
 public static class VoucherTypeExtensions
 {
-    /// <summary>Giá trị Mã_loại_chứng_từ trong MISA.</summary>
+    /// <summary>Giá trị Mã_loại_chứng_từ trong EVBEVO.</summary>
     public static string ToMactu(this VoucherType t) => t switch
     {
         VoucherType.PhieuThu        => "08",
@@ -39,7 +39,7 @@ public static class VoucherTypeExtensions
         _ => throw new ArgumentOutOfRangeException(nameof(t)),
     };
 
-    /// <summary>Nhãn đầy đủ theo tên phiếu trong MISA.</summary>
+    /// <summary>Nhãn đầy đủ theo tên phiếu trong EVBEVO.</summary>
     public static string DisplayName(this VoucherType t) => t switch
     {
         VoucherType.PhieuThu        => "Phiếu Thu",
@@ -56,7 +56,7 @@ public static class VoucherTypeExtensions
     public static bool IsPurchase(this VoucherType t) =>
         t is VoucherType.PhieuChi or VoucherType.PhieuNhapKho;
 
-    /// <summary>Mã tiền tố cho trường ctgs_phieu trong MISA.</summary>
+    /// <summary>Mã tiền tố cho trường ctgs_phieu trong EVBEVO.</summary>
     public static string GetCtgsPrefix(this VoucherType t) => t switch
     {
         VoucherType.PhieuThu        => "DT",
