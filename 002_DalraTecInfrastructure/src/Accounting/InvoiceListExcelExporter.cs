@@ -74,7 +74,7 @@ public static class InvoiceListExcelExporter
     /// <summary>
     /// Only scalar values are read. Objects and arrays give null.
     /// </summary>
-    private static string? ReadText(JObject? raw, string key) => raw?[key] is JValue value ? value.ToString().Trim() : null;
+    private static string? ReadText(JObject? raw, string key) => raw?[key] is JValue value ? value.ToString(CultureInfo.InvariantCulture).Trim() : null;
 
     private static decimal? ReadDecimal(JObject? raw, string key)
     {
