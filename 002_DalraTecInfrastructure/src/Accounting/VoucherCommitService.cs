@@ -11,7 +11,7 @@ public sealed class VoucherCommitService
 {
     public CommitResult Commit(string evbevoDataPath, int year, IReadOnlyList<AccountingVoucher> vouchers, IProgress<CommitProgress>? progress = null, Action<AccountingVoucher, bool, string?>? onInvoiceCommitted = null, IReadOnlyDictionary<string, TkAccountInfo>? tkLookup = null, Action<IReadOnlyList<AccountingVoucher>>? onInvoiceGroupWritten = null)
     {
-        // Only Pending or Confirmed vouchers are written. Committed and Failed ones are skipped
+        // Only Pending or Reviewed vouchers are written. Committed and Failed ones are skipped
         // and are not counted in the progress total.
         var toCommit = vouchers.Where(v => v.Status == VoucherStatus.Pending || v.Status == VoucherStatus.Reviewed).ToList();
         var psPath = Path.Combine(evbevoDataPath, $"ps{year}.DBF");
