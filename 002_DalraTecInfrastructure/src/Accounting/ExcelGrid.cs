@@ -7,9 +7,9 @@ namespace DalraTec.Infrastructure.Accounting;
 /// <summary>Lưới chuỗi từ sheet đầu tiên của file .xlsx (OOXML, không phụ thuộc thư viện bên ngoài).</summary>
 public static class ExcelGrid
 {
-    private static readonly XNamespace SpreadsheetNs = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
-    private static readonly XNamespace RelationshipsNs = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-    private static readonly XNamespace PackageRelationshipsNs = "http://schemas.openxmlformats.org/package/2006/relationships";
+    internal static readonly XNamespace SpreadsheetNs = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+    internal static readonly XNamespace RelationshipsNs = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+    internal static readonly XNamespace PackageRelationshipsNs = "http://schemas.openxmlformats.org/package/2006/relationships";
 
     /// <summary>
     /// Returns one list per row element in the sheet XML. Cells are placed by column letter, gaps

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Xml.Linq;
+using static DalraTec.Infrastructure.Accounting.ExcelGrid;
 
 namespace DalraTec.Infrastructure.Accounting;
 
@@ -11,9 +12,6 @@ namespace DalraTec.Infrastructure.Accounting;
 /// </summary>
 public static class ExcelWorkbookWriter
 {
-    private static readonly XNamespace Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
-    private static readonly XNamespace Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-    private static readonly XNamespace PackageRel = "http://schemas.openxmlformats.org/package/2006/relationships";
     private static readonly XNamespace ContentTypes = "http://schemas.openxmlformats.org/package/2006/content-types";
     private const string RelTypes = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/";
     private const string SheetMl = "application/vnd.openxmlformats-officedocument.spreadsheetml.";
@@ -48,12 +46,12 @@ public static class ExcelWorkbookWriter
                 Override("/xl/workbook.xml", "sheet.main+xml"),
                 Override("/xl/styles.xml", "styles+xml"),
                 sheets.Select((_, i) => Override($"/xl/worksheets/sheet{i + 1}.xml", "worksheet+xml"))));
-            Add(zip, "_rels/.rels", new XElement(PackageRel + "Relationships", Relationship("rId1", "officeDocument", "xl/workbook.xml")));
-            Add(zip, "xl/workbook.xml", new XElement(Main + "workbook", new XAttribute(XNamespace.Xmlns + "r", Rel.NamespaceName),
-                new XElement(Main + "sheets", sheets.Select((sheet, i) => new XElement(Main + "sheet",
-                    new XAttribute("name", sheet.Name), new XAttribute("sheetId", i + 1), new XAttribute(Rel + "id", $"rId{i + 1}"))))));
+            Add(zip, "_rels/.rels", new XElement(PackageRelationshipsNs + "Relationships", Relationship("rId1", "officeDocument", "xl/workbook.xml")));
+            Add(zip, "xl/workbook.xml", new XElement(SpreadsheetNs + "workbook", new XAttribute(XNamespace.Xmlns + "r", RelationshipsNs.NamespaceName),
+                new XElement(SpreadsheetNs + "sheets", sheets.Select((sheet, i) => new XElement(SpreadsheetNs + "sheet",
+                    new XAttribute("name", sheet.Name), new XAttribute("sheetId", i + 1), new XAttribute(RelationshipsNs + "id", $"rId{i + 1}"))))));
             // The styles part takes the relationship id after the last sheet.
-            Add(zip, "xl/_rels/workbook.xml.rels", new XElement(PackageRel + "Relationships",
+            Add(zip, "xl/_rels/workbook.xml.rels", new XElement(PackageRelationshipsNs + "Relationships",
                 sheets.Select((_, i) => Relationship($"rId{i + 1}", "worksheet", $"worksheets/sheet{i + 1}.xml")),
                 Relationship($"rId{sheets.Count + 1}", "styles", "styles.xml")));
             Add(zip, "xl/styles.xml", XElement.Parse(Styles));
@@ -73,12 +71,12 @@ public static class ExcelWorkbookWriter
         if (!string.IsNullOrEmpty(sheet.Subtitle)) rows.Add((new[] { sheet.Subtitle }, false, false));
         rows.Add((sheet.Headers, sheet.HighlightHeader, false));
         rows.AddRange(sheet.Rows.Select(row => (row, false, true)));
-        return new XElement(Main + "worksheet",
+        return new XElement(SpreadsheetNs + "worksheet",
             sheet.ColumnWidths is { Count: > 0 } widths
-                ? new XElement(Main + "cols", widths.Select((width, c) => new XElement(Main + "col",
+                ? new XElement(SpreadsheetNs + "cols", widths.Select((width, c) => new XElement(SpreadsheetNs + "col",
                     new XAttribute("min", c + 1), new XAttribute("max", c + 1), new XAttribute("width", width), new XAttribute("customWidth", 1))))
                 : null,
-            new XElement(Main + "sheetData", rows.Select((row, r) => new XElement(Main + "row", new XAttribute("r", r + 1),
+            new XElement(SpreadsheetNs + "sheetData", rows.Select((row, r) => new XElement(SpreadsheetNs + "row", new XAttribute("r", r + 1),
                 row.Cells.Select((text, c) => Cell(text, ColumnName(c) + (r + 1), row.Bold,
                     row.Data && sheet.NumericColumns?.Contains(c) == true))))));
     }
@@ -89,12 +87,12 @@ public static class ExcelWorkbookWriter
     private static XElement? Cell(string text, string reference, bool bold, bool numeric)
     {
         if (string.IsNullOrEmpty(text)) return null;
-        var cell = new XElement(Main + "c", new XAttribute("r", reference), bold ? new XAttribute("s", 1) : null);
+        var cell = new XElement(SpreadsheetNs + "c", new XAttribute("r", reference), bold ? new XAttribute("s", 1) : null);
         if (numeric && decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
-            cell.Add(new XElement(Main + "v", value.ToString(CultureInfo.InvariantCulture)));
+            cell.Add(new XElement(SpreadsheetNs + "v", value.ToString(CultureInfo.InvariantCulture)));
         else
             cell.Add(new XAttribute("t", "inlineStr"),
-                new XElement(Main + "is", new XElement(Main + "t", new XAttribute(XNamespace.Xml + "space", "preserve"), text)));
+                new XElement(SpreadsheetNs + "is", new XElement(SpreadsheetNs + "t", new XAttribute(XNamespace.Xml + "space", "preserve"), text)));
         return cell;
     }
 
@@ -113,7 +111,7 @@ public static class ExcelWorkbookWriter
         new(ContentTypes + "Override", new XAttribute("PartName", partName), new XAttribute("ContentType", SheetMl + type));
 
     private static XElement Relationship(string id, string type, string target) =>
-        new(PackageRel + "Relationship", new XAttribute("Id", id), new XAttribute("Type", RelTypes + type), new XAttribute("Target", target));
+        new(PackageRelationshipsNs + "Relationship", new XAttribute("Id", id), new XAttribute("Type", RelTypes + type), new XAttribute("Target", target));
 
     private static void Add(ZipArchive zip, string path, XElement root)
     {
