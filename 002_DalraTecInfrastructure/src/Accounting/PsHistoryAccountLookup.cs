@@ -77,7 +77,7 @@ public sealed class PsHistoryAccountLookup
             // default applies only when null is passed.
             lookup.Accumulate(DbfReader.EnumerateRecords(file),
                 VoucherCodeConfiguration.Roles(companyDataPath, yr)
-                    .Where(p => p.Value == VoucherType.PhieuChi)
+                    .Where(p => p.Value.IsPurchase())
                     .Select(p => p.Key)
                     .ToHashSet(StringComparer.OrdinalIgnoreCase));
         }

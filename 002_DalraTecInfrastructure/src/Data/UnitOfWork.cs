@@ -67,6 +67,7 @@ public class UnitOfWork : IUnitOfWork
             await _transaction.RollbackAsync(ct);
             await _transaction.DisposeAsync();
             _transaction = null;
+            _context.ChangeTracker.Clear();
         }
     }
 

@@ -86,9 +86,10 @@ public class StagingTests
             await uow.BeginTransactionAsync();
             await uow.SyncLogs.AddAsync(new SyncLog { Message = "rolled back" });
             await uow.RollbackTransactionAsync();
+            await uow.SyncLogs.AddAsync(new SyncLog { Message = "after" });
         }
         using (var uow = Open(t))
-            Assert.Equal("kept", Assert.Single(await uow.SyncLogs.GetAllAsync()).Message);
+            Assert.Equal(["kept", "after"], (await uow.SyncLogs.GetAllAsync()).OrderBy(l => l.Id).Select(l => l.Message));
     }
 
     [Fact]

@@ -32,14 +32,14 @@ public class PsReaderTests
         new CompanyAccountingSettings { BusinessType = "Nhà hàng", PhieuChiMactu = "12" }.Save(tmp.Path, 2024);
         Bought(tmp, 2023, ("02", "Thịt bò", "152", 0), ("02", "Gạo", "1331", 0), ("02", "Gạo", "1111", 0));
         var ps = Bought(tmp, 2024, ("02", "thịt  bò", "1561", 0), ("02", "Thịt bò", "6422", -400), ("01", "Rau", "152", 0),
-            ("12", "Dầu", "6422", 0), ("02", "Gạo", "152", 0));
+            ("12", "Dầu", "6422", 0), ("02", "Gạo", "152", 0), ("05", "Mì sợi", "1522", 0));
         DbfWriter.SoftDeleteRecords(ps, DbfReader.ReadHeader(ps), [4]);
         Bought(tmp, 2025, ("02", "Gạo", "156", 0));
 
         var lookup = PsHistoryAccountLookup.Load(tmp.Path, 2024);
 
         string Account(string name) => lookup.TryGetAccount(name, out var tk) ? tk : "-";
-        Assert.Equal(["1561", "6422", "-", "-", "-"], new[] { " THỊT bò ", "dầu", "Gạo", "Rau", "" }.Select(Account));
+        Assert.Equal(["1561", "6422", "1522", "-", "-", "-"], new[] { " THỊT bò ", "dầu", "mì sợi", "Gạo", "Rau", "" }.Select(Account));
         Assert.False(PsHistoryAccountLookup.Load(tmp.File("none"), 2024).TryGetAccount("Dầu", out _));
     }
 
