@@ -55,7 +55,8 @@ public static class AccountingSnapshotStore
         if (voucherList.Count == 0) return;
 
         // The transaction makes the immediate ExecuteDelete and the later inserts commit or roll
-        // back together.
+        // back together. Every voucher type of the invoice is deleted, because the commit has just
+        // replaced all of the invoice's ps rows with this batch.
         using var tx = db.Database.BeginTransaction();
         foreach (var invoiceId in voucherList.Select(x => x.SourceInvoiceHeaderId).Distinct())
             db.AccountingSnapshotLines.Where(x => x.SourceInvoiceHeaderId == invoiceId).ExecuteDelete();

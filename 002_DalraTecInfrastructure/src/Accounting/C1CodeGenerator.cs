@@ -130,7 +130,8 @@ public static class C1CodeGenerator
         }
 
         // Counters run from 1 to 99, and the name is shortened to make room. With no prefix and
-        // "BANHMIOP" taken, counter 1 gives "BANHMIO1" and counter 10 gives "BANHMI10".
+        // "BANHMIOP" taken, counter 1 gives "BANHMIO1" and counter 10 gives "BANHMI10". When all
+        // are taken it throws, rather than hand out a code that another entity holds.
         for (var counter = 1; counter < 100; counter++)
         {
             var suffix = counter.ToString();
@@ -149,7 +150,7 @@ public static class C1CodeGenerator
             }
         }
 
-        return prefix + baseName;
+        throw new InvalidOperationException($"Mã C1 {prefix + baseName} và cả 99 mã đánh số tiếp theo đều đã tồn tại. Hãy chọn mã C1 có sẵn hoặc đổi tên trước khi hạch toán.");
     }
 
     /// <summary>Generate a KH code for a customer — prefers the tail of the tax code.</summary>

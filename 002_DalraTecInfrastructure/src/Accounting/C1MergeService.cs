@@ -295,8 +295,8 @@ public static class C1MergeService
         if (otherPostedYears > 0)
             warnings.Add($"Có {otherPostedYears} dòng PS ở năm khác; việc gộp năm {year} sẽ không đổi các năm đó.");
         var config = CompanyDataLayout.ConfigDirectory(root);
-        var materialPairs = merges.Where(m => Same(m.Account, "152") || Same(m.Account, "156")).ToList();
-        var materialCatalog = items.Where(r => Same(r.GetString("MATK"), "152") || Same(r.GetString("MATK"), "156")).ToList();
+        var materialPairs = merges.Where(m => IsMaterialAccount(m.Account)).ToList();
+        var materialCatalog = items.Where(r => IsMaterialAccount(r.GetString("MATK").Trim())).ToList();
         var bomFiles = BomFiles(root, year);
         var bomLines = new int[bomFiles.Length];
         var dishBomCounts = new int[bomFiles.Length];
@@ -469,11 +469,11 @@ public static class C1MergeService
                 if (boms.Contains(Path.GetFileName(file), StringComparer.OrdinalIgnoreCase))
                 {
                     var materialMerges = preview.AccountMerges
-                        .Where(m => Same(m.Account, "152") || Same(m.Account, "156")).ToList();
+                        .Where(m => IsMaterialAccount(m.Account)).ToList();
                     // This is read after c1 was rewritten but before the soft delete. Source rows
                     // are still present for the legacy-name check, as they were in Analyze.
                     var catalog = DbfReader.EnumerateRecords(c1).Where(r => !r.IsDeleted
-                        && (Same(r.GetString("MATK"), "152") || Same(r.GetString("MATK"), "156"))).ToList();
+                        && IsMaterialAccount(r.GetString("MATK").Trim())).ToList();
                     foreach (var part in BomNodesForYear(node, Path.GetFileName(file), preview.Year))
                     {
                         if (materialMerges.Count > 0)

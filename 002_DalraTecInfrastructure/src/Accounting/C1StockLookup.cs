@@ -92,9 +92,11 @@ public sealed class C1StockLookup
 
         // Nhiều TK chi tiết khác nhau nhưng cùng dẫn về một TK tổng (vd: 15611, 15612 đều
         // là con của 156) thì có thể chọn TK chi tiết nhất vì giá vốn trên C1 phản ánh đúng
-        // từng mã. Chỉ làm việc này khi TK chi tiết nhất thực sự là tiền tố của mọi TK còn lại.
+        // từng mã. Chỉ làm việc này khi mọi TK còn lại là TK tổng ngắn hơn, làm tiền tố của TK chi
+        // tiết nhất; hai mục cùng một TK vẫn là nhập nhằng.
         var detailed = byCodeOnly.OrderByDescending(p => p.Account.Length).First();
-        if (byCodeOnly.All(p => detailed.Account.StartsWith(p.Account, StringComparison.OrdinalIgnoreCase)))
+        if (byCodeOnly.All(p => ReferenceEquals(p, detailed) || (p.Account.Length < detailed.Account.Length
+                && detailed.Account.StartsWith(p.Account, StringComparison.OrdinalIgnoreCase))))
         {
             product = detailed;
             return true;

@@ -300,7 +300,7 @@ public sealed class CompanyAccountRuleStore
 					if (!string.IsNullOrWhiteSpace(key) && rule is not null)
 						store._rules[key.Trim()] = rule;
 		}
-		catch { /* corrupt file → empty store */ }
+		catch (Exception ex) { throw new InvalidDataException($"Không đọc được {path}.", ex); }
 		return store;
 	}
 

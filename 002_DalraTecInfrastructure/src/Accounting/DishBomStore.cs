@@ -92,7 +92,6 @@ public sealed class DishBomStore
         try
         {
             var json = File.ReadAllText(p);
-            // If the JSON fails to parse, nothing has been added and the store comes back empty.
             var list = JsonSerializer.Deserialize<List<DishBom>>(json, JsonOpts);
             if (list is null) return store;
             foreach (var b in list)
@@ -103,9 +102,10 @@ public sealed class DishBomStore
                 store.Set(b);
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // lỗi đọc không ném; trả về BOM đã đọc được
+            // Lỗi đọc được ném ra: một store rỗng sẽ bị Save sau đó ghi đè lên file, mất hết BOM.
+            throw new InvalidDataException($"Không đọc được {p}.", ex);
         }
 
         return store;

@@ -90,8 +90,8 @@ public sealed class GtgtDeclarationStore
         if (string.IsNullOrEmpty(companyDataPath)) return store;
         var path = CompanyDataLayout.ConfigFile(companyDataPath, FileName);
         if (!File.Exists(path)) return store;
-        // Entries with an out-of-range quarter or year are dropped. An unreadable file leaves the
-        // store empty or holding the entries set before the failure.
+        // Entries with an out-of-range quarter or year are dropped. An unreadable file throws, so
+        // a later Save cannot overwrite the saved quarters with an empty store.
         try
         {
             var list = JsonSerializer.Deserialize<List<GtgtSavedPeriod>>(File.ReadAllText(path), JsonOpts);
@@ -107,7 +107,7 @@ public sealed class GtgtDeclarationStore
                 store.Set(p);
             }
         }
-        catch { }
+        catch (Exception ex) { throw new InvalidDataException($"Không đọc được {path}.", ex); }
         return store;
     }
 

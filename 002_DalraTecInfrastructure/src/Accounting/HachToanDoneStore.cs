@@ -100,9 +100,10 @@ public sealed class HachToanDoneStore
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // File không đọc được → giữ những gì đã nạp.
+            // File không đọc được thì báo lỗi, để lần Save sau không ghi đè lịch sử đã hạch toán.
+            throw new InvalidDataException($"Không đọc được {path}.", ex);
         }
 
         return store;

@@ -64,7 +64,7 @@ public sealed class PartyC1MappingStore
             if(raw is not null)foreach(var mapping in raw)
                 if(mapping is not null)store.Set(mapping.Account,mapping.TaxCode,mapping.SourceName,mapping.Code);
         }
-        catch{}
+        catch(Exception ex){throw new InvalidDataException($"Không đọc được {file}.",ex);}
         return store;
     }
 

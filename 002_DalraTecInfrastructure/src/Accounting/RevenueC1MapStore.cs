@@ -113,7 +113,7 @@ public sealed class RevenueC1MapStore
                         && !string.IsNullOrWhiteSpace(m.C1Code))
                         store.Set(m.Keyword, m.C1Code, m.ProductName, m.RevenueAccount);
         }
-        catch { /* corrupted file → start fresh */ }
+        catch (Exception ex) { throw new InvalidDataException($"Không đọc được {path}.", ex); }
         return store;
     }
 

@@ -179,7 +179,7 @@ public sealed class UnitRuleStore
                 }
             }
         }
-        catch { }
+        catch (Exception ex) { throw new InvalidDataException($"Không đọc được {path}.", ex); }
         return store;
     }
 

@@ -119,9 +119,10 @@ public sealed class XuatKhoBomOverrideStore
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // File lỗi → bắt đầu trống, không làm hỏng luồng sync.
+            // File lỗi được báo ra: bắt đầu trống thì lần Save sau xoá mọi định mức đã sửa.
+            throw new InvalidDataException($"Không đọc được {file}.", ex);
         }
 
         return store;

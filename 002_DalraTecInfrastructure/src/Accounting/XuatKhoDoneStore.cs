@@ -80,7 +80,7 @@ public sealed class XuatKhoDoneStore
             // An old key that two or more current keys claim is ambiguous and stays as it is.
             if (ids.Count != 1 || !_issued.TryGetValue(oldKey, out var oldInfo)) continue;
             var id = ids.Single();
-            if (oldKey == id) continue;
+            if (string.Equals(oldKey, id, StringComparison.OrdinalIgnoreCase)) continue;
             if (!_issued.TryGetValue(id, out var currentInfo) || oldInfo.Count > currentInfo.Count)
                 _issued[id] = oldInfo;
             _issued.Remove(oldKey);
@@ -116,8 +116,8 @@ public sealed class XuatKhoDoneStore
         if (!File.Exists(path))
             return store;
 
-        // Any read or parse failure leaves the store empty, so the next Save replaces the file
-        // with only what is recorded after that.
+        // A read or parse failure throws, so the next Save cannot replace the file with only
+        // what is recorded after that.
         try
         {
             var list = JsonSerializer.Deserialize<List<LoadDto>>(File.ReadAllText(path), JsonOpts);
@@ -134,9 +134,9 @@ public sealed class XuatKhoDoneStore
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // treat as empty
+            throw new InvalidDataException($"Không đọc được {path}.", ex);
         }
 
         return store;

@@ -54,6 +54,21 @@ public sealed class C1MergeTests
     }
 
     [Fact]
+    public void A_merge_in_a_material_sub_account_rewrites_its_recipe_lines()
+    {
+        using var dir = new TempFolder();
+        var (_, _, config) = Company(dir, Books.Item("1521", "M1", "muối"), Books.Item("1521", "M2", "muối hạt"));
+        var bom = Path.Combine(config, "dish_bom_2024.json");
+        File.WriteAllText(bom, """[{"Dish":"phở","Components":[{"Material":"muối","MaterialCode":"M1","MaterialAccount":"1521","Unit":"cái","QtyPerDish":1}]}]""");
+
+        var plan = C1MergeService.Analyze(dir.Path, 2024, "1521", "M1", "M2");
+        Assert.Equal(1, plan.BomLines);
+        C1MergeService.Apply(plan);
+
+        Assert.Equal("M2", JsonNode.Parse(File.ReadAllText(bom))![0]!["Components"]![0]!["MaterialCode"]!.ToString());
+    }
+
+    [Fact]
     public void A_merge_into_a_missing_code_or_a_changed_file_is_refused()
     {
         using var dir = new TempFolder();

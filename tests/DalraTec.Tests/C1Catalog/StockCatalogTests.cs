@@ -46,6 +46,8 @@ public sealed class StockCatalogTests
         Assert.Equal(7m, products.Products.Single(p => p.MaC1 == "TP1").Tonc);
         Assert.True(products.TryMatchByName("mì", out var match));
         Assert.Equal("TP1", match!.MaC1);
+        // Two 154 items of one name that no unit tells apart: no guess.
+        Assert.False(products.TryResolveMaterial(null, null, "bánh mì", "kg", out _));
 
         var catalog = C1CatalogSource.Load(c1, "154");
         Assert.Equal(["Bánh  mì", "bánh mì"], catalog.Names);
@@ -103,5 +105,7 @@ public sealed class StockCatalogTests
         Assert.Equal("KH234567", C1CodeGenerator.ResolveForParty("131", "công ty", "0101234567", lookup, "KH"));
         Assert.Throws<InvalidOperationException>(() =>
             C1CodeGenerator.ResolveForParty("131", "công ty mới", "0101-234-567-001", lookup, mode: C1CodeNamingMode.TaxLast8));
+        // The base code and all 99 numbered ones taken: no code is handed out twice.
+        Assert.Throws<InvalidOperationException>(() => C1CodeGenerator.FromItemName("??", new HashSet<string>(["ITEM", .. Enumerable.Range(1, 99).Select(i => $"ITEM{i}")])));
     }
 }

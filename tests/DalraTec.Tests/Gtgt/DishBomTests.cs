@@ -61,7 +61,7 @@ public class DishBomTests
         Assert.True(DishBomStore.Load(t.Path, year).TryGet("Phở bò", out var bom));
         Assert.Equal(0.3m, bom.Components[0].QtyPerDish);
         File.WriteAllText(CompanyDataLayout.ConfigFile(t.Path, $"dish_bom_{year}.json"), "[{\"Dish\":");
-        Assert.Empty(DishBomStore.Load(t.Path, year).All);
+        Assert.Throws<InvalidDataException>(() => DishBomStore.Load(t.Path, year));
         Assert.Throws<ArgumentOutOfRangeException>(() => DishBomStore.Load(t.Path, 99));
     }
 

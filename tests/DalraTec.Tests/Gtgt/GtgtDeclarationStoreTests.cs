@@ -39,7 +39,7 @@ public class GtgtDeclarationStoreTests
     }
 
     [Fact]
-    public void Load_recomputes_stored_indicators_drops_bad_quarters_and_survives_a_broken_file()
+    public void Load_recomputes_stored_indicators_drops_bad_quarters_and_refuses_a_broken_file()
     {
         using var t = new TempFolder();
         Directory.CreateDirectory(CompanyDataLayout.ConfigDirectory(t.Path));
@@ -55,7 +55,7 @@ public class GtgtDeclarationStoreTests
         Assert.Equal(50m, period.Declaration.Ct43);
         Assert.NotNull(period.MuaVao);
         File.WriteAllText(file, "[ { \"Quy\": 2, ");
-        Assert.Empty(GtgtDeclarationStore.Load(t.Path).All);
+        Assert.Throws<InvalidDataException>(() => GtgtDeclarationStore.Load(t.Path));
         Assert.Throws<ArgumentOutOfRangeException>(() => store.Set(new GtgtSavedPeriod { Quy = 0, Nam = 2025 }));
         Assert.Throws<ArgumentOutOfRangeException>(() => store.Set(new GtgtSavedPeriod { Quy = 1, Nam = 0 }));
     }

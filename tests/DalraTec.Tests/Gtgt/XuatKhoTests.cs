@@ -115,7 +115,7 @@ public class XuatKhoTests
         loaded.Save(t.Path);
         Assert.Empty(XuatKhoBomOverrideStore.Load(t.Path).ForDate(Day.AddDays(1)));
         File.WriteAllText(CompanyDataLayout.ConfigFile(t.Path, "xuatkho_dinhmuc_override.json"), "{ \"20250505\": [");
-        Assert.False(XuatKhoBomOverrideStore.Load(t.Path).HasOverride(Day, "Phở bò"));
+        Assert.Throws<InvalidDataException>(() => XuatKhoBomOverrideStore.Load(t.Path));
     }
 
     [Fact]
@@ -157,5 +157,7 @@ public class XuatKhoTests
         var loaded = XuatKhoDoneStore.Load(t.Path);
         Assert.Equal((1, 0, 2, false), (loaded.GetCount(voucher.Key), loaded.GetCount(voucher.LegacyKey),
             loaded.GetCount("2025|X"), loaded.IsIssued("2025|Y")));
+        File.WriteAllText(CompanyDataLayout.ConfigFile(t.Path, "xuatkho_done.json"), """[ { "Key": "2025|X", "Count": "hai" } ]""");
+        Assert.Throws<InvalidDataException>(() => XuatKhoDoneStore.Load(t.Path));
     }
 }

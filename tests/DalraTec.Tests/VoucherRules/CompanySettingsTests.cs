@@ -170,12 +170,11 @@ public class CompanySettingsTests
         Assert.Equal(("331", 1), (tk, again.Rules.Count));
         Assert.Empty(CompanyAccountRuleStore.Load(tmp.Path, CompanyAccountRuleStore.CreditFileName, 2025).Rules);
         Assert.Empty(CompanyAccountRuleStore.Load(tmp.Path, CompanyAccountRuleStore.DebitFileName, 2024).Rules);
-        // A broken file loads empty, and ReplaceAndSave writes it anew.
+        // A broken file is refused, not loaded empty for the next save to overwrite.
         File.WriteAllText(CompanyDataLayout.ConfigFile(tmp.Path, CompanyAccountRuleStore.DebitFileName), "{broken");
-        store = CompanyAccountRuleStore.Load(tmp.Path);
-        Assert.Empty(store.Rules);
+        Assert.Throws<InvalidDataException>(() => CompanyAccountRuleStore.Load(tmp.Path));
         store.ReplaceAndSave(new() { [CompanyAccountRuleStore.RetailKey] = new("1111", "Khách lẻ") }, tmp.Path);
-        Assert.True(CompanyAccountRuleStore.Load(tmp.Path).TryGet("(khách lẻ)", out tk));
+        Assert.True(CompanyAccountRuleStore.Load(tmp.Path, CompanyAccountRuleStore.CreditFileName, 2024).TryGet("(khách lẻ)", out tk));
         Assert.Equal("1111", tk);
     }
 }

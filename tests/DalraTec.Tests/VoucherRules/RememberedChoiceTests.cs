@@ -24,6 +24,8 @@ public class RememberedChoiceTests
         Assert.Equal(2, again.Mappings.Count);
         Assert.Empty(RevenueC1MapStore.Load(tmp.Path, RevenueC1MapStore.PurchaseFileName, 2024).Mappings);
         Assert.Empty(RevenueC1MapStore.Load(tmp.Path, RevenueC1MapStore.DefaultFileName, 2025).Mappings);
+        File.WriteAllText(YearScopedConfig.ReadPath(tmp.Path, RevenueC1MapStore.DefaultFileName, 2024), "[{\"Keyword\":");
+        Assert.Throws<InvalidDataException>(() => RevenueC1MapStore.Load(tmp.Path, RevenueC1MapStore.DefaultFileName, 2024));
     }
 
     [Fact]
@@ -47,6 +49,8 @@ public class RememberedChoiceTests
         var otherYear = new C1ExistingLookup { KeyedByCode = { "331|NCC01" } };
         PartyC1MappingStore.Load(tmp.Path, 2025).ApplyTo(otherYear);
         Assert.Empty(otherYear.ByTaxCode);
+        File.WriteAllText(YearScopedConfig.ReadPath(tmp.Path, "party_c1_map.json", 2024), "[{");
+        Assert.Throws<InvalidDataException>(() => PartyC1MappingStore.Load(tmp.Path, 2024));
     }
 
     [Fact]
@@ -101,5 +105,7 @@ public class RememberedChoiceTests
 
         Assert.Equal((2, false), (again.GetCount("12|c24t|"), again.IsDone("13|X|")));
         Assert.False(HachToanDoneStore.Load(tmp.Path, 2025).IsDone(key));
+        File.WriteAllText(YearScopedConfig.ReadPath(tmp.Path, "hachtoan_done.json", 2024), "[{");
+        Assert.Throws<InvalidDataException>(() => HachToanDoneStore.Load(tmp.Path, 2024));
     }
 }

@@ -136,6 +136,18 @@ public sealed class VoucherPathTests : IDisposable
         Assert.Equal(5, db.AccountingSnapshotLines.Count());
     }
 
+    [Fact]
+    public void Generated_lines_count_as_edited_only_once_the_accountant_changes_an_account()
+    {
+        var lines = Drafts().SelectMany(v => v.Lines).ToList();
+        Assert.DoesNotContain(lines, l => l.IsOverridden);
+
+        var tax = lines.First(l => l.IsTaxLine);
+        tax.TKNo = null;
+
+        Assert.Equal(("", false, true), (tax.TKNo, tax.CanPickDebitC1, tax.IsOverridden));
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

@@ -53,10 +53,10 @@ public sealed class VoucherLine : INotifyPropertyChanged
     public string? TKNo
     {
         get => _tkNo;
-        // C2No belongs to the previous account, so it is cleared first. IsOverridden is set on any
-        // real change, whoever makes it, which includes an assignment from the initial empty
-        // value.
-        set { if (_tkNo != value) { _tkNo = value; C2No = string.Empty; OnChanged(nameof(TKNo)); OnChanged(nameof(CanPickDebitC1)); OnChanged(nameof(RequiresDebitC1Selection)); IsOverridden = true; } }
+        // Null is stored as empty. C2No belongs to the previous account, so it is cleared first.
+        // IsOverridden is set only when an account already there is changed: the generator's
+        // first fill of a new line is a suggestion, not an edit.
+        set { var v = value ?? string.Empty; if (_tkNo != v) { var edited = _tkNo.Length > 0; _tkNo = v; C2No = string.Empty; OnChanged(nameof(TKNo)); OnChanged(nameof(CanPickDebitC1)); OnChanged(nameof(RequiresDebitC1Selection)); if (edited) IsOverridden = true; } }
     }
 
     public string? TKCo
@@ -64,7 +64,7 @@ public sealed class VoucherLine : INotifyPropertyChanged
         get => _tkCo;
         // Same as TKNo but on the credit side. CanPickDebitC1 does not read TKCo, so it is not
         // raised here.
-        set { if (_tkCo != value) { _tkCo = value; C2Co = string.Empty; OnChanged(nameof(TKCo)); OnChanged(nameof(RequiresCreditC1Selection)); IsOverridden = true; } }
+        set { var v = value ?? string.Empty; if (_tkCo != v) { var edited = _tkCo.Length > 0; _tkCo = v; C2Co = string.Empty; OnChanged(nameof(TKCo)); OnChanged(nameof(RequiresCreditC1Selection)); if (edited) IsOverridden = true; } }
     }
 
     private string _c1No = string.Empty;
