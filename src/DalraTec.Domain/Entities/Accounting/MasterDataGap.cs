@@ -34,8 +34,8 @@ public sealed class MasterDataGap
     public string Dvt { get; set; } = string.Empty;
 
     /// <summary>
-    /// Existing DMC1 rows the user may map an unknown material to instead of creating a new row
-    /// (Issue #34). Populated only for <see cref="MasterDataKind.Material"/> gaps — empty for
+    /// Existing DMC1 rows the user may map an unknown material to instead of creating a new row.
+    /// Populated only for <see cref="MasterDataKind.Material"/> gaps — empty for
     /// party gaps.
     /// </summary>
     public IReadOnlyList<C1MappingOption> ExistingC1Options { get; set; } = Array.Empty<C1MappingOption>();
