@@ -35,7 +35,7 @@ public sealed class MasterDataGap
 
     /// <summary>
     /// Existing DMC1 rows the user may map an unknown material to instead of creating a new row.
-    /// Populated only for <see cref="MasterDataKind.Material"/> gaps — empty for
+    /// Populated only for <see cref="MasterDataKind.C1"/> gaps — empty for
     /// party gaps.
     /// </summary>
     public IReadOnlyList<C1MappingOption> ExistingC1Options { get; set; } = Array.Empty<C1MappingOption>();
@@ -50,7 +50,7 @@ public sealed class MasterDataGap
     /// <summary>
     /// Existing DMC1 row the accountant mapped this unknown material to instead of creating a
     /// new DMC1 row for it — empty when the accountant left the gap as "new" (the default).
-    /// Only meaningful for <see cref="MasterDataKind.Material"/> gaps.
+    /// Only meaningful for <see cref="MasterDataKind.C1"/> gaps.
     /// </summary>
     private string _mappedC1Code = string.Empty;
     /// <summary>
