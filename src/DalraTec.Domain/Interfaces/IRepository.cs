@@ -22,5 +22,5 @@ public interface IRepository<T> where T : BaseEntity
     /// The predicate is an expression tree, so a query provider can translate it instead of
     /// filtering in memory.
     /// </summary>
-    Task<List<T>> FindAsync(System.Linq.Expressions.Expression<Func<T, bool>> predicate, CancellationToken ct = default);
+    Task<List<T>> FindAsync(Expression<Func<T, bool>> predicate, CancellationToken ct = default);
 }

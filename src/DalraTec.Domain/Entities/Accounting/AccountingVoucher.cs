@@ -12,9 +12,9 @@ namespace DalraTec.Domain.Entities.Accounting;
 /// suffixed <c>_D4</c>), plus its detail lines (<i>A D003B</i>).
 /// <para>
 /// <b>Draft → preview → posted.</b> The draft is produced by accruing (theo doanh thu); the UI
-/// edits it on the preview screen (UC-002). Ghi sổ — which creates the voucher in the desktop
+/// edits it on the preview screen. Ghi sổ — which creates the voucher in the desktop
 /// application's
-/// SQL Server and promotes everything to <see cref="VoucherStatus.Posted"/> — happens only at
+/// SQL Server and promotes everything to <see cref="VoucherStatus.Committed"/> — happens only at
 /// that step.
 /// </para>
 /// </summary>
@@ -127,7 +127,7 @@ public sealed class AccountingVoucher : INotifyPropertyChanged
     // --- Invoice reference -----------------------------------------------------
 
     /// <summary>
-    /// Hóa đơn fields copied from the source sales invoice (CR-F2.3 / CR-F2.4). The handoff prefers the
+    /// Hóa đơn fields copied from the source sales invoice. The handoff prefers the
     /// original <c>CtHDon.loai_hd</c>, falls back to the manual BK1 cache, then to a configured default before
     /// final posting.
     /// </summary>
@@ -188,7 +188,7 @@ public sealed class AccountingVoucher : INotifyPropertyChanged
     /// positive VAT amount, the generator posts the revenue credit (CO) without
     /// its GTGT and adds a separate VAT credit row (TK 33311) to the HĐ BK1 total.
     /// When <c>true</c> the revenue credit is grossed up to include the VAT instead. The choice
-    /// is made on the preview (CR-013 / UC-002) rather than committed at Bước 1.
+    /// is made on the preview rather than committed at Bước 1.
     /// </summary>
     public bool VatIncludedInGoods { get; set; }
 
@@ -227,7 +227,7 @@ public sealed class AccountingVoucher : INotifyPropertyChanged
     public void NotifyUnitMismatchChanged() => OnChanged(nameof(HasUnitMismatch));
 
     /// <summary>
-    /// Gán dòng chứng từ nhập mua cho hóa đơn mua và các dòng vật tư (CR-F2.11).
+    /// Gán dòng chứng từ nhập mua cho hóa đơn mua và các dòng vật tư.
     /// Với loại không phải hóa đơn mua thì vô tác dụng.
     /// </summary>
     public void SetPurchaseReceipt(PurchaseReceipt receipt)
@@ -257,10 +257,10 @@ public sealed class AccountingVoucher : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Chứng từ nhập mua chung của hóa đơn (CR-F2.11) — đúng một bộ (số, ngày, ghi chú) cho
+    /// Chứng từ nhập mua chung của hóa đơn — đúng một bộ (số, ngày, ghi chú) cho
     /// toàn hóa đơn, nhập một lần trên phiếu rồi gán vào từng dòng vật tư khi sinh phiếu.
     /// </summary>
-    public PurchaseReceipt PurchaseReceipt { get; private set; } = new(string.Empty, null, string.Empty, string.Empty);
+    public PurchaseReceipt PurchaseReceipt { get; private set; } = PurchaseReceipt.Empty;
 
     /// <summary>
     /// Mutable in place with no notification. Fill it before the preview binds to it.

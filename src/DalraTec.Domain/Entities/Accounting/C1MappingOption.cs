@@ -2,7 +2,7 @@ namespace DalraTec.Domain.Entities.Accounting;
 
 /// <summary>
 /// One existing DMC1 row the accountant may map an otherwise-unknown material to, instead of
-/// letting <c>DanhMuc_Sua_Them</c> create a new one (Issue #34).
+/// letting <c>DanhMuc_Sua_Them</c> create a new one.
 /// </summary>
 public sealed record C1MappingOption(string Code, string Name)
 {

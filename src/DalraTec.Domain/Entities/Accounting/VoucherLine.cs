@@ -15,7 +15,7 @@ namespace DalraTec.Domain.Entities.Accounting;
 /// </para>
 /// <para>
 /// <see cref="TKNo"/>/<see cref="TKCo"/> start as pattern-based suggestions; the accountant
-/// corrects them per line in the preview (UC-002 A3) and the generator just copies the final
+/// corrects them per line in the preview and the generator just copies the final
 /// values through.
 /// </para>
 /// </summary>
@@ -41,9 +41,9 @@ public sealed class VoucherLine : INotifyPropertyChanged
     private string _tkCo = string.Empty;
 
     /// <summary>
-    /// Chứng từ nhập mua gắn kèm dòng (CR-F2.11) — được sao chép từ phiếu (mỗi dòng một bản riêng).
+    /// Chứng từ nhập mua gắn kèm dòng — được sao chép từ phiếu (mỗi dòng một bản riêng).
     /// </summary>
-    private PurchaseReceipt _purchaseReceipt = new(string.Empty, null, string.Empty, string.Empty);
+    private PurchaseReceipt _purchaseReceipt = PurchaseReceipt.Empty;
     public PurchaseReceipt PurchaseReceipt
     {
         get => _purchaseReceipt;
@@ -138,7 +138,7 @@ public sealed class VoucherLine : INotifyPropertyChanged
 
     /// <summary>
     /// True once the accountant has edited a field on this line. Drives the preview's bold cells
-    /// (UC-002 A4 / CR-005) and tells the Bước 2 generator not to clobber an edited value with
+    /// and tells the Bước 2 generator not to clobber an edited value with
     /// the original sales-invoice figure.
     /// </summary>
     private bool _isOverridden;
@@ -214,7 +214,7 @@ public sealed class VoucherLine : INotifyPropertyChanged
 
     private bool _isRevenueLine;
     /// <summary>
-    /// True for the actual revenue-recognition leg of an accrual/revenue voucher (CR-013).
+    /// True for the actual revenue-recognition leg of an accrual/revenue voucher.
     /// The bottom C1 picker reads this flag directly instead of re-matching the TK string.
     /// </summary>
     public bool IsRevenueLine
@@ -353,7 +353,7 @@ public sealed class VoucherLine : INotifyPropertyChanged
     {
         get => _taxRate;
         // Null means the line carries no VAT rate. Zero is a real 0% rate and is kept as such.
-        set { var v = value; if (_taxRate != v) { _taxRate = v; OnChanged(nameof(TaxRate)); } }
+        set { if (_taxRate != value) { _taxRate = value; OnChanged(nameof(TaxRate)); } }
     }
 
     /// <summary>
