@@ -158,10 +158,10 @@ public static class EvbevoMappingLoader
         // Keys are case-insensitive, so a later key differing only in case overwrites an earlier
         // one. A missing or non-object section leaves this empty.
         var prefixes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (defaults.TryGetProperty("c1Prefixes", out var prefs) &&
-            prefs.ValueKind == JsonValueKind.Object)
+        if (defaults.TryGetProperty("c1Prefixes", out var prefixSection) &&
+            prefixSection.ValueKind == JsonValueKind.Object)
         {
-            foreach (var p in prefs.EnumerateObject())
+            foreach (var p in prefixSection.EnumerateObject())
             {
                 // Keys starting with an underscore are skipped. Non-string values are dropped
                 // rather than rejected.
@@ -172,10 +172,10 @@ public static class EvbevoMappingLoader
         }
 
         var abbrevs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (defaults.TryGetProperty("nameAbbreviations", out var abs) &&
-            abs.ValueKind == JsonValueKind.Object)
+        if (defaults.TryGetProperty("nameAbbreviations", out var abbreviationSection) &&
+            abbreviationSection.ValueKind == JsonValueKind.Object)
         {
-            foreach (var p in abs.EnumerateObject())
+            foreach (var p in abbreviationSection.EnumerateObject())
             {
                 if (p.Name.StartsWith('_')) continue;
                 if (p.Value.ValueKind == JsonValueKind.String)
@@ -189,8 +189,8 @@ public static class EvbevoMappingLoader
         {
             Mactu = pc.GetProperty("mactu").GetString()!,
             InvoiceTypeCode = pc.GetProperty("invoiceTypeCode").GetString()!,
-            InvoiceTypeCodeNoTax = pc.TryGetProperty("invoiceTypeCodeNoTax", out var pcnt)
-                ? pcnt.GetString()
+            InvoiceTypeCodeNoTax = pc.TryGetProperty("invoiceTypeCodeNoTax", out var pcNoTax)
+                ? pcNoTax.GetString()
                 : null,
             DefaultTKNo = pc.GetProperty("defaultTKNo").GetString()!,
             DefaultTKCo = pc.GetProperty("defaultTKCo").GetString()!,
@@ -205,8 +205,8 @@ public static class EvbevoMappingLoader
             {
                 Mactu = pnk.GetProperty("mactu").GetString()!,
                 InvoiceTypeCode = pnk.GetProperty("invoiceTypeCode").GetString()!,
-                InvoiceTypeCodeNoTax = pnk.TryGetProperty("invoiceTypeCodeNoTax", out var pnknt)
-                    ? pnknt.GetString()
+                InvoiceTypeCodeNoTax = pnk.TryGetProperty("invoiceTypeCodeNoTax", out var pnkNoTax)
+                    ? pnkNoTax.GetString()
                     : null,
                 DefaultTKNo = pnk.GetProperty("defaultTKNo").GetString()!,
                 DefaultTKCo = pnk.GetProperty("defaultTKCo").GetString()!,
@@ -248,7 +248,7 @@ public static class EvbevoMappingLoader
                         .Where(e => e.ValueKind == JsonValueKind.String)
                         .Select(e => e.GetString()!)
                         .ToList()
-                    : (IReadOnlyList<string>)Array.Empty<string>()
+                    : Array.Empty<string>()
             },
             PhieuChi = phieuChi,
             PhieuNhapKho = phieuNhapKho,
