@@ -21,7 +21,7 @@ public static class C1MergeService
         => account.StartsWith("152", StringComparison.OrdinalIgnoreCase)
            || account.StartsWith("156", StringComparison.OrdinalIgnoreCase);
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
-    private static readonly string[] MapFiles = ["purchase_c1_map.json", "revenue_c1_map.json"];
+    private static readonly string[] MapFiles = [RevenueC1MapStore.PurchaseFileName, RevenueC1MapStore.DefaultFileName];
 
     /// <summary>
     /// Order matters: Analyze and Apply index the per-file counts 0, 1 and 2 by it.
@@ -48,9 +48,9 @@ public static class C1MergeService
     private static IEnumerable<JsonNode> BomNodesForYear(JsonNode root, string fileName, int year)
     {
         if (fileName.Equals("xuatkho_dinhmuc_override.json", StringComparison.OrdinalIgnoreCase))
-            return root is not JsonObject defaults
+            return root is not JsonObject overrides
                 ? []
-                : defaults.Where(pair => pair.Key.Length == 8 && pair.Key.StartsWith(
+                : overrides.Where(pair => pair.Key.Length == 8 && pair.Key.StartsWith(
                         year.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal))
                     .Select(pair => pair.Value).ToList()!;
         if (fileName.Equals("xuatkho_bom_snapshot.json", StringComparison.OrdinalIgnoreCase))
@@ -93,12 +93,12 @@ public static class C1MergeService
         var rows = DbfReader.EnumerateRecords(c1).ToList();
         var items = rows.Where(r => !r.IsDeleted).ToList();
         var wholeCatalog = C1ManagerService.Load(c1, account);
-        var accountRows = wholeCatalog.Where(r => Same(r.MaC1, sourceCode)).ToList();
+        var sourceRows = wholeCatalog.Where(r => Same(r.MaC1, sourceCode)).ToList();
         var targetRows = wholeCatalog.Where(r => Same(r.MaC1, targetCode)).ToList();
         // Both codes must appear exactly once in the chosen account.
-        if (accountRows.Count != 1 || targetRows.Count != 1)
+        if (sourceRows.Count != 1 || targetRows.Count != 1)
             throw new InvalidOperationException("Hai mã phải còn tồn tại duy nhất trong tài khoản đã chọn. Hãy làm mới danh sách.");
-        var source = accountRows[0];
+        var source = sourceRows[0];
         var target = targetRows[0];
         var blocking = new List<string>();
         var warnings = new List<string>();
@@ -115,21 +115,21 @@ public static class C1MergeService
         foreach (var tk in impactedAccounts)
         {
             var tkRows = Same(tk, account) ? wholeCatalog : C1ManagerService.Load(c1, tk);
-            var source2 = tkRows.Where(r => Same(r.MaC1, source.MaC1)).ToList();
-            var target2 = tkRows.Where(r => Same(r.MaC1, target.MaC1)).ToList();
+            var tkSourceRows = tkRows.Where(r => Same(r.MaC1, source.MaC1)).ToList();
+            var tkTargetRows = tkRows.Where(r => Same(r.MaC1, target.MaC1)).ToList();
             // Duplicates or a missing code block the merge, and the account is left out of the
             // plan.
-            if (source2.Count != 1 || target2.Count != 1)
+            if (tkSourceRows.Count != 1 || tkTargetRows.Count != 1)
             {
-                if (source2.Count > 1 || target2.Count > 1)
+                if (tkSourceRows.Count > 1 || tkTargetRows.Count > 1)
                     blocking.Add($"TK {tk} có mã C1 trùng bản ghi; cần xử lý danh mục trước khi gộp.");
                 else
                     blocking.Add($"TK {tk} chỉ có một trong hai mã; thiếu " +
-                        $"{(source2.Count == 0 ? source.MaC1 : target.MaC1)}. Cần có đủ {source.MaC1} và {target.MaC1} " +
+                        $"{(tkSourceRows.Count == 0 ? source.MaC1 : target.MaC1)}. Cần có đủ {source.MaC1} và {target.MaC1} " +
                         "ở tài khoản này mới gộp được.");
                 continue;
             }
-            var s = source2[0]; var t = target2[0];
+            var sourceRow = tkSourceRows[0]; var targetRow = tkTargetRows[0];
             // && binds tighter than ||. Either the lookup says C1IsParty, or the account starts
             // with 131 or 331.
             var isTkPartyAccount = tkLookup.TryGetValue(tk, out var tkInfo) && tkInfo.C1IsParty
@@ -137,13 +137,13 @@ public static class C1MergeService
                 || tk.StartsWith("331", StringComparison.OrdinalIgnoreCase);
             // For party accounts, stock and unit price keep the target's values. Only the balance
             // fields are summed, and only those are written.
-            var opening = t.Ton; var closing = t.Tonc;
-            var opPrice = t.DonGia; var closePrice = t.DonGia;
+            var opening = targetRow.Ton; var closing = targetRow.Tonc;
+            var opPrice = targetRow.DonGia; var closePrice = targetRow.DonGia;
             var balanceTotals = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
             if (isTkPartyAccount)
             {
-                var sourceRecord = rows[s.Index];
-                var targetRecord = rows[t.Index];
+                var sourceRecord = rows[sourceRow.Index];
+                var targetRecord = rows[targetRow.Index];
                 foreach (var field in PartyBalanceFields)
                     if (header.Fields.Any(f => Same(f.Name, field)))
                     {
@@ -155,8 +155,8 @@ public static class C1MergeService
             }
             if (!isTkPartyAccount)
             {
-                if (!Same(s.Dvt, t.Dvt)) blocking.Add($"TK {tk}: khác đơn vị ({s.MaC1} = '{s.Dvt}', {t.MaC1} = '{t.Dvt}'). Hãy quy đổi hoặc chỉnh đơn vị trước khi gộp.");
-                opening = s.Ton + t.Ton;
+                if (!Same(sourceRow.Dvt, targetRow.Dvt)) blocking.Add($"TK {tk}: khác đơn vị ({sourceRow.MaC1} = '{sourceRow.Dvt}', {targetRow.MaC1} = '{targetRow.Dvt}'). Hãy quy đổi hoặc chỉnh đơn vị trước khi gộp.");
+                opening = sourceRow.Ton + targetRow.Ton;
                 var isMaterialAccount = IsMaterialAccount(tk);
                 if (isMaterialAccount)
                 {
@@ -164,13 +164,13 @@ public static class C1MergeService
                     // as of 31 December rather than taken from TONC. It is shown in the preview
                     // but TONC is not written for these accounts.
                     var before = StockAsOfLookup.Load(c1, ps, new DateOnly(year, 12, 31), tk, null, null);
-                    before.TryGetTonc(s.MaC1, out var sourceClosing);
-                    before.TryGetTonc(t.MaC1, out var targetClosing);
+                    before.TryGetTonc(sourceRow.MaC1, out var sourceClosing);
+                    before.TryGetTonc(targetRow.MaC1, out var targetClosing);
                     closing = sourceClosing + targetClosing;
                 }
-                else closing = s.Tonc + t.Tonc;
-                var sourceRecord = rows[s.Index];
-                var targetRecord = rows[t.Index];
+                else closing = sourceRow.Tonc + targetRow.Tonc;
+                var sourceRecord = rows[sourceRow.Index];
+                var targetRecord = rows[targetRow.Index];
                 // Value-based pricing needs the DUNO column. Without it, material accounts use the
                 // quantity-weighted branch.
                 if (isMaterialAccount
@@ -185,12 +185,12 @@ public static class C1MergeService
                             balanceTotals[field] = total;
                         }
                     var openingValue = OpeningBalanceValue(
-                        sourceRecord, s, warnings, tk) +
-                        OpeningBalanceValue(targetRecord, t, warnings, tk);
+                        sourceRecord, sourceRow, warnings, tk) +
+                        OpeningBalanceValue(targetRecord, targetRow, warnings, tk);
                     // This is a value-weighted price. Example: source TON 10 with DUNO−DUCO 1,000
                     // and target TON 30 with 4,200 give 5,200 / 40 = 130. With zero combined
                     // stock, the target's DONGIA is kept.
-                    opPrice = opening != decimal.Zero ? openingValue / opening : t.DonGia;
+                    opPrice = opening != decimal.Zero ? openingValue / opening : targetRow.DonGia;
                     closePrice = opPrice;
                     if (opening == decimal.Zero && openingValue != decimal.Zero)
                         warnings.Add($"TK {tk}: tồn đầu sau gộp bằng 0 nhưng còn giá trị đầu kỳ; giữ đơn giá đầu của mã đích.");
@@ -199,15 +199,15 @@ public static class C1MergeService
                 {
                     // This is the quantity-weighted fallback. Example: 10 at 100 and 30 at 140
                     // give (1,000 + 4,200) / 40 = 130.
-                    opPrice = opening != decimal.Zero ? (s.DonGia * s.Ton + t.DonGia * t.Ton) / opening : t.DonGia;
-                    var sourceOpeningPrice = header.Fields.Any(f => Same(f.Name, "DONGIAC")) ? sourceRecord.GetDecimal("DONGIAC") : s.DonGia;
-                    var targetOpeningPrice = header.Fields.Any(f => Same(f.Name, "DONGIAC")) ? targetRecord.GetDecimal("DONGIAC") : t.DonGia;
+                    opPrice = opening != decimal.Zero ? (sourceRow.DonGia * sourceRow.Ton + targetRow.DonGia * targetRow.Ton) / opening : targetRow.DonGia;
+                    var sourceClosingPrice = header.Fields.Any(f => Same(f.Name, "DONGIAC")) ? sourceRecord.GetDecimal("DONGIAC") : sourceRow.DonGia;
+                    var targetClosingPrice = header.Fields.Any(f => Same(f.Name, "DONGIAC")) ? targetRecord.GetDecimal("DONGIAC") : targetRow.DonGia;
                     // The closing price weights DONGIAC by TONC, using DONGIA when that column is
                     // absent. With zero closing stock the target's value is kept. Material
                     // accounts reuse the opening price.
                     closePrice = isMaterialAccount ? opPrice : closing != decimal.Zero
-                        ? (sourceOpeningPrice * s.Tonc + targetOpeningPrice * t.Tonc) / closing
-                        : targetOpeningPrice;
+                        ? (sourceClosingPrice * sourceRow.Tonc + targetClosingPrice * targetRow.Tonc) / closing
+                        : targetClosingPrice;
                 }
                 // TONC is left out for material accounts, matching what Apply writes.
                 var updates = isMaterialAccount
@@ -222,11 +222,11 @@ public static class C1MergeService
                 // A negative price arises when the summed quantity and value have opposite signs.
                 if (opPrice < decimal.Zero || (!isMaterialAccount && closePrice < decimal.Zero))
                     blocking.Add($"TK {tk}: số lượng và giá trị sau gộp trái dấu, dẫn đến đơn giá âm; cần kiểm tra lại giá trị tồn.");
-                if (s.DonGia != t.DonGia) warnings.Add($"TK {tk}: đơn giá khác nhau; sau gộp tính đơn giá đầu kỳ ({opPrice:N3}).");
+                if (sourceRow.DonGia != targetRow.DonGia) warnings.Add($"TK {tk}: đơn giá khác nhau; sau gộp tính đơn giá đầu kỳ ({opPrice:N3}).");
             }
             // PostedLines starts at 0 and is filled per account after the ps scan.
             merges.Add(new C1MergeAccountPlan(
-                tk, s, t, opening, closing, closePrice, 0, isTkPartyAccount) { BalanceTotals = balanceTotals, OpeningUnitPrice = opPrice });
+                tk, sourceRow, targetRow, opening, closing, closePrice, 0, isTkPartyAccount) { BalanceTotals = balanceTotals, OpeningUnitPrice = opPrice });
         }
         var pairs = merges.ToDictionary(m => m.Account, StringComparer.OrdinalIgnoreCase);
         var postedLines = 0; var postedItemNames = 0;
@@ -284,16 +284,16 @@ public static class C1MergeService
         {
             PostedLines = postedByAccount.GetValueOrDefault(m.Account)
         }).ToList();
-        var otherPostedYears = 0;
+        var otherYearLines = 0;
         // Other years' ps files are only counted for a warning. The merge never changes them.
         foreach (var other in Directory.EnumerateFiles(root, "ps*.DBF")
                      .Where(p => !Same(Path.GetFileName(p), Path.GetFileName(ps))))
             foreach (var record in DbfReader.EnumerateRecords(other).Where(r => !r.IsDeleted))
                 if ((pairs.ContainsKey(record.GetString("TKNO").Trim()) && Same(record.GetString("C1NO"), source.MaC1))
                     || (pairs.ContainsKey(record.GetString("TKCO").Trim()) && Same(record.GetString("C1CO"), source.MaC1)))
-                    otherPostedYears++;
-        if (otherPostedYears > 0)
-            warnings.Add($"Có {otherPostedYears} dòng PS ở năm khác; việc gộp năm {year} sẽ không đổi các năm đó.");
+                    otherYearLines++;
+        if (otherYearLines > 0)
+            warnings.Add($"Có {otherYearLines} dòng PS ở năm khác; việc gộp năm {year} sẽ không đổi các năm đó.");
         var config = CompanyDataLayout.ConfigDirectory(root);
         var materialPairs = merges.Where(m => IsMaterialAccount(m.Account)).ToList();
         var materialCatalog = items.Where(r => IsMaterialAccount(r.GetString("MATK").Trim())).ToList();
@@ -366,7 +366,7 @@ public static class C1MergeService
         // The quantities shown to the user come from the chosen account.
         var preview = merges.Single(m => Same(m.Account, account));
         return new C1MergePlan(root, year, account, source, target, postedLines, impacted.Count,
-            otherPostedYears, bomLines[0], bomLines[1], bomLines[2], mapLines, unitRulesChanged,
+            otherYearLines, bomLines[0], bomLines[1], bomLines[2], mapLines, unitRulesChanged,
             preview.NewOpeningStock, preview.NewClosingStock, preview.NewUnitPrice,
             impactedInvoices, warnings.Distinct().ToArray(),
             blocking.Distinct().ToArray(), hashes, merges) { PostedItemNames = postedItemNames, DishBomCounts = dishBomCounts };
@@ -653,9 +653,9 @@ public static class C1MergeService
     {
         if (fileName.Equals("xuatkho_dinhmuc_override.json", StringComparison.OrdinalIgnoreCase))
         {
-            if (root is not JsonObject defaults)
+            if (root is not JsonObject overrides)
                 throw new InvalidDataException("Định mức theo ngày không đúng cấu trúc.");
-            return defaults.Where(kv => kv.Key.Length == 8 && kv.Key.StartsWith(
+            return overrides.Where(kv => kv.Key.Length == 8 && kv.Key.StartsWith(
                     year.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal))
                 .Sum(kv => kv.Value is JsonObject dishes
                     ? MergeDishObject(dishes, pair, fileName + ", ngày " + kv.Key, blocking, mutate) : 0);
@@ -800,15 +800,15 @@ public static class C1MergeService
             var sourceBase = EffectiveBase(pair.Source.TenC1);
             var targetBase = EffectiveBase(pair.Target.TenC1);
             if (overrides is not null)
-                foreach (var snapshot in overrides.Where(kv => kv.Key.Length == 8 && kv.Key.StartsWith(
+                foreach (var dayOverride in overrides.Where(kv => kv.Key.Length == 8 && kv.Key.StartsWith(
                     year.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal)))
                 {
-                    if (snapshot.Value is not JsonObject dishes) continue;
+                    if (dayOverride.Value is not JsonObject dishes) continue;
                     var s = FindDish(dishes, pair.Source.TenC1);
                     var t = FindDish(dishes, pair.Target.TenC1);
                     if ((s is not null && t is null && targetBase is not null && !SameComponents(s, targetBase))
                         || (t is not null && s is null && sourceBase is not null && !SameComponents(t, sourceBase)))
-                        blocking.Add($"TK 154: định mức gốc và định mức ngày {snapshot.Key} của hai món khác nhau.");
+                        blocking.Add($"TK 154: định mức gốc và định mức ngày {dayOverride.Key} của hai món khác nhau.");
                 }
         }
     }
@@ -834,7 +834,7 @@ public static class C1MergeService
             var candidates = isLegacyNameOnly
                 ? pairs.Where(p => C1ExistingLookup.NormalizeName(p.Source.TenC1)
                     == C1ExistingLookup.NormalizeName(name)).ToList()
-                : pairs.ToList<C1MergeAccountPlan>();
+                : pairs.ToList();
             if (account.Length > 0) candidates = candidates.Where(p => Same(p.Account, account)).ToList();
             if (candidates.Count == 0) return 0;
             count++;
