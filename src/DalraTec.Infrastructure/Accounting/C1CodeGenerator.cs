@@ -10,7 +10,7 @@ namespace DalraTec.Infrastructure.Accounting;
 /// </summary>
 public static class C1CodeGenerator
 {
-    private const int MaxC1Length = 8;
+    private const int MaxC1Length = C1ManagerService.MaxCodeLength;
 
     /// <summary>Resolves the C1 code for an item: the existing code by name, else a new name-based code.</summary>
     public static string ResolveForItem(
@@ -160,10 +160,10 @@ public static class C1CodeGenerator
         // with prefix "KH" keeps 6, giving "KH234567".
         if (!string.IsNullOrWhiteSpace(taxCode))
         {
-            var digits = taxCode.Trim();
+            var trimmedTaxCode = taxCode.Trim();
             var keep = Math.Max(1, MaxC1Length - prefix.Length);
-            var head = digits.Length <= keep ? digits : digits[^keep..];
-            var candidate = prefix + head;
+            var tail = trimmedTaxCode.Length <= keep ? trimmedTaxCode : trimmedTaxCode[^keep..];
+            var candidate = prefix + tail;
             if (!existing.Contains(candidate))
             {
                 return candidate;

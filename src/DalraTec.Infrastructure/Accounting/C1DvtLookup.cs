@@ -11,7 +11,7 @@ public sealed class C1DvtLookup
     /// Keyed by the normalised TENC1, so names that differ only in case or spacing share one entry;
     /// the first unit seen wins.
     /// </summary>
-    private readonly Dictionary<string, string> _map = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _unitsByName = new(StringComparer.OrdinalIgnoreCase);
 
     // Keyed by (TK, MAC1), trimmed and upper-cased; the first unit seen for a key wins.
     private readonly Dictionary<(string Tk, string Code), string> _unitsByCode = new();
@@ -26,7 +26,7 @@ public sealed class C1DvtLookup
         var key = C1ExistingLookup.NormalizeName(itemName);
         // A blank name never matches and leaves dvt empty.
         if (string.IsNullOrEmpty(key)) return false;
-        if (!_map.TryGetValue(key, out var found)) return false;
+        if (!_unitsByName.TryGetValue(key, out var found)) return false;
         dvt = found;
         return true;
     }
@@ -59,8 +59,8 @@ public sealed class C1DvtLookup
             if (string.IsNullOrEmpty(name)) continue;
             _units.Add(dvt);
             var key = C1ExistingLookup.NormalizeName(name);
-            if (!string.IsNullOrEmpty(key) && !_map.ContainsKey(key))
-                _map[key] = dvt;
+            if (!string.IsNullOrEmpty(key) && !_unitsByName.ContainsKey(key))
+                _unitsByName[key] = dvt;
         }
     }
 

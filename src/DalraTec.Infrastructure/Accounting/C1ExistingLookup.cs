@@ -30,8 +30,8 @@ public sealed class C1ExistingLookup
         }
         if (!string.IsNullOrWhiteSpace(taxCode))
         {
-            var tk2 = $"{tk}|{taxCode.Trim()}";
-            if (!ByTaxCode.ContainsKey(tk2)) ByTaxCode[tk2] = code;
+            var taxKey = $"{tk}|{taxCode.Trim()}";
+            if (!ByTaxCode.ContainsKey(taxKey)) ByTaxCode[taxKey] = code;
         }
     }
 
