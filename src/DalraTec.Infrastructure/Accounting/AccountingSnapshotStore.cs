@@ -1,5 +1,6 @@
 using DalraTec.Domain.Entities;
 using DalraTec.Domain.Entities.Accounting;
+using DalraTec.Domain.Enums;
 using DalraTec.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
@@ -64,7 +65,7 @@ public static class AccountingSnapshotStore
         foreach (var voucher in voucherList)
         {
             // 1 = mua vào, 2 = bán ra
-            var direction = voucher.VoucherType.IsPurchase() ? 1 : 2;
+            var direction = (int)(voucher.VoucherType.IsPurchase() ? InvoiceDirection.Purchase : InvoiceDirection.Sales);
             // Months 1–3 give 1 and 10–12 give 4.
             var quarter = (voucher.InvoiceDate.Month - 1) / 3 + 1;
             // LineOrder keeps the position that ApplyTaxMetadata matches lines by.
