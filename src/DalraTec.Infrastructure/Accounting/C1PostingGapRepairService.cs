@@ -25,7 +25,7 @@ public static class C1PostingGapRepairService
     /// </summary>
     public static bool CanRepair(C1PostingGap gap) =>
         gap.Kind == C1PostingGapKind.C1 &&
-        gap.VoucherCode == "06" &&
+        gap.VoucherCode == PsWarehouseVoucherReader.InventoryIssueMactu &&
         gap.InvoiceNumber.Length == 0 &&
         gap.C1Code.Length > 0 &&
         gap.Side is "Nợ" or "Có";
