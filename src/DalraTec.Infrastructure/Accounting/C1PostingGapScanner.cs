@@ -51,8 +51,8 @@ public static class C1PostingGapScanner
                         : null;
                 var c2Code = row.GetString(c2Field).Trim();
                 // C2 is validated only when C1 is present and listed for the account.
-                var exception = reason ?? c2.Validate(account, code, c2Code, side);
-                if (exception is null) return;
+                var gapReason = reason ?? c2.Validate(account, code, c2Code, side);
+                if (gapReason is null) return;
                 var invoiceNo = row.GetString("SOHD").Trim();
                 var symbol = row.GetString("XERI").Trim();
                 var partner = row.GetString("MSTHUE").Trim();
@@ -69,7 +69,7 @@ public static class C1PostingGapScanner
                     code,
                     row.GetString("MATHANG").Trim(),
                     amount,
-                    exception) {
+                    gapReason) {
                         VoucherNumber = row.GetString("SOCT1").Trim(),
                         Kind = reason is null ? C1PostingGapKind.C2 : C1PostingGapKind.C1,
                         C2Code = c2Code });

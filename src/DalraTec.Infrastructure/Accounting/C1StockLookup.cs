@@ -73,29 +73,29 @@ public sealed class C1StockLookup
 
         // Without a code, candidates are every product whose normalized name equals the given
         // name, across all accounts.
-        var byCodeOnly = string.IsNullOrWhiteSpace(code)
+        var candidates = string.IsNullOrWhiteSpace(code)
             ? _products.Where(p => C1ExistingLookup.NormalizeName(p.TenC1) == C1ExistingLookup.NormalizeName(name)).ToList()
             : _products.Where(p => string.Equals(p.MaC1, code.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
 
-        if (byCodeOnly.Count == 0) return false;
-        if (byCodeOnly.Count == 1) { product = byCodeOnly[0]; return true; }
+        if (candidates.Count == 0) return false;
+        if (candidates.Count == 1) { product = candidates[0]; return true; }
 
         // Thu hẹp thêm bằng tên rồi đơn vị nếu code trùng ở nhiều TK.
-        var byName = byCodeOnly.Where(p => C1ExistingLookup.NormalizeName(p.TenC1) == C1ExistingLookup.NormalizeName(name)).ToList();
+        var byName = candidates.Where(p => C1ExistingLookup.NormalizeName(p.TenC1) == C1ExistingLookup.NormalizeName(name)).ToList();
         // Each narrowing step is kept only if it leaves at least one candidate. A filter that
         // would remove everything is ignored.
-        if (byName.Count > 0) byCodeOnly = byName;
-        var byUnit = byCodeOnly.Where(p => string.Equals(p.Dvt, unit, StringComparison.OrdinalIgnoreCase)).ToList();
-        if (byUnit.Count > 0) byCodeOnly = byUnit;
+        if (byName.Count > 0) candidates = byName;
+        var byUnit = candidates.Where(p => string.Equals(p.Dvt, unit, StringComparison.OrdinalIgnoreCase)).ToList();
+        if (byUnit.Count > 0) candidates = byUnit;
 
-        if (byCodeOnly.Count == 1) { product = byCodeOnly[0]; return true; }
+        if (candidates.Count == 1) { product = candidates[0]; return true; }
 
         // Nhiều TK chi tiết khác nhau nhưng cùng dẫn về một TK tổng (vd: 15611, 15612 đều
         // là con của 156) thì có thể chọn TK chi tiết nhất vì giá vốn trên C1 phản ánh đúng
         // từng mã. Chỉ làm việc này khi mọi TK còn lại là TK tổng ngắn hơn, làm tiền tố của TK chi
         // tiết nhất; hai mục cùng một TK vẫn là nhập nhằng.
-        var detailed = byCodeOnly.OrderByDescending(p => p.Account.Length).First();
-        if (byCodeOnly.All(p => ReferenceEquals(p, detailed) || (p.Account.Length < detailed.Account.Length
+        var detailed = candidates.OrderByDescending(p => p.Account.Length).First();
+        if (candidates.All(p => ReferenceEquals(p, detailed) || (p.Account.Length < detailed.Account.Length
                 && detailed.Account.StartsWith(p.Account, StringComparison.OrdinalIgnoreCase))))
         {
             product = detailed;
@@ -243,8 +243,8 @@ public sealed class C1StockLookup
     /// <summary>Nạp danh mục theo MATK từ c1yyyy.DBF; TK 152/156 lấy tồn tại ngày 31/12 của năm qua psyyyy.DBF. Trả về rỗng khi thiếu file.</summary>
     public static C1StockLookup Load(string c1Path, string matk = "156")
     {
-        var l = new C1StockLookup();
-        if (!File.Exists(c1Path)) return l;
+        var lookup = new C1StockLookup();
+        if (!File.Exists(c1Path)) return lookup;
 
         // Accounts starting with 152 or 156 take stock from the ps file for 31 December of the
         // year in the file name. If the year cannot be read, TONC from the c1 file is used
@@ -259,11 +259,10 @@ public sealed class C1StockLookup
             if (r.IsDeleted || !string.Equals(r.GetString("MATK").Trim(), matk, StringComparison.OrdinalIgnoreCase)) continue;
             var mac = r.GetString("MAC1").Trim();
             if (mac.Length == 0) continue;
-            var p = new C1Product(mac, r.GetString("TENC1").Trim(), r.GetString("DVT").Trim(), r.GetDecimal("TONC"), matk);
-            l.Add(p);
+            lookup.Add(new C1Product(mac, r.GetString("TENC1").Trim(), r.GetString("DVT").Trim(), r.GetDecimal("TONC"), matk));
         }
-        l.Sort();
-        return l;
+        lookup.Sort();
+        return lookup;
     }
 
     /// <summary>
@@ -546,7 +545,7 @@ public sealed class GroupedAccountingTemplate
 
     public static GroupedAccountingTemplate DefaultFor(Domain.Entities.Accounting.VoucherType type)
     {
-        // Only SalesByAccountUnit gets preset accounts. Every other voucher type starts with blank
+        // Only PhieuChi gets preset accounts. Every other voucher type starts with blank
         // accounts and C1 codes.
         return type == Domain.Entities.Accounting.VoucherType.PhieuChi
             ? new GroupedAccountingTemplate

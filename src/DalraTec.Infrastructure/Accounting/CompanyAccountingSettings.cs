@@ -182,7 +182,7 @@ public sealed class CompanyAccountingSettings
 		// above-threshold account, then SalesDebitAccount, then cash for PhieuThuTienMat and bank for
 		// the rest. With a threshold of 5,000,000, a total of exactly 5,000,000 already counts as
 		// above. A null total never does.
-		string requiredAccount = purchase
+		string cashOrReceivableAccount = purchase
 			? rule.VoucherType == VoucherType.PhieuNhapKho ? PayableAccount : CashAccount
 			: salesInvoiceTotalAmount is decimal total && total >= SalesThreshold && !string.IsNullOrWhiteSpace(SalesDebitAccountAboveThreshold)
 				? SalesDebitAccountAboveThreshold.Trim()
@@ -191,9 +191,9 @@ public sealed class CompanyAccountingSettings
 		return new AccountingRule
 		{
 			VoucherType = rule.VoucherType,
-			DefaultTKNo = purchase ? PurchaseAccount : requiredAccount,
-			DefaultTKCo = purchase ? requiredAccount : RevenueAccount,
-			CashOrReceivableAccount = requiredAccount,
+			DefaultTKNo = purchase ? PurchaseAccount : cashOrReceivableAccount,
+			DefaultTKCo = purchase ? cashOrReceivableAccount : RevenueAccount,
+			CashOrReceivableAccount = cashOrReceivableAccount,
 			TaxAccount = purchase ? InputTaxAccount : OutputTaxAccount,
 			InvoiceTypeCode = string.IsNullOrWhiteSpace(selectedCode) ? rule.InvoiceTypeCode : selectedCode.Trim(),
 			InvoiceTypeCodeNoTax = string.IsNullOrWhiteSpace(noTaxCode) ? rule.InvoiceTypeCodeNoTax : noTaxCode.Trim(),

@@ -36,16 +36,16 @@ public static class DinhMucBomExcelExporter
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         // Materialised once because the list is read both to group and to build the dish list.
-        var bomById = boms.ToList();
+        var bomList = boms.ToList();
         // When several BOMs normalise to the same dish name, only the first is exported.
-        var bomByDish = bomById
+        var bomByDish = bomList
             .Where(b => !string.IsNullOrWhiteSpace(b.Dish))
             .GroupBy(b => C1ExistingLookup.NormalizeName(b.Dish), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         // Món đã tạo trong danh mục ∪ món có định mức.
         var orderedDishes = (dishNames ?? [])
-            .Concat(bomById.Select(b => b.Dish))
+            .Concat(bomList.Select(b => b.Dish))
             .Where(n => !string.IsNullOrWhiteSpace(n))
             .GroupBy(n => C1ExistingLookup.NormalizeName(n), StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First().Trim())

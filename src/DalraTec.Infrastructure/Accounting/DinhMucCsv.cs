@@ -45,14 +45,14 @@ public static class DinhMucBomCsvReader
     {
         if (rows.Count == 0) return [];
         // Bỏ các dòng trắng đầu.
-        var header = rows.FindIndex(r => r.Any(c => !string.IsNullOrWhiteSpace(c)));
-        if (header < 0) return [];
+        var headerIndex = rows.FindIndex(r => r.Any(c => !string.IsNullOrWhiteSpace(c)));
+        if (headerIndex < 0) return [];
 
-        var h = rows[header];
+        var headerRow = rows[headerIndex];
         var nameCol = -1; var nvlCol = -1; var dvtCol = -1; var qtyCol = -1;
-        for (var i = 0; i < h.Count; i++)
+        for (var i = 0; i < headerRow.Count; i++)
         {
-            var c = h[i].Trim().ToLowerInvariant();
+            var c = headerRow[i].Trim().ToLowerInvariant();
             if (c.Length == 0) continue;
             // "nvl" is tested first, so a header such as "Tên NVL" becomes the code column, not
             // the name column. Each header fills at most one role, and each role keeps the first
@@ -68,7 +68,7 @@ public static class DinhMucBomCsvReader
             throw new System.IO.InvalidDataException("File không có cột 'Tên VTHH' — không phải file định mức.");
 
         var result = new List<BomCsvRow>();
-        for (var r = header + 1; r < rows.Count; r++)
+        for (var r = headerIndex + 1; r < rows.Count; r++)
         {
             var cells = rows[r];
             // Missing unit or quantity columns stay at -1 and read as empty, which gives an empty

@@ -19,9 +19,9 @@ public sealed class DmdvSupplierLookup
     public void Register(string? taxCode, string? name)
     {
         var tax = taxCode?.Trim() ?? string.Empty;
-        var buyer = name?.Trim() ?? string.Empty;
-        if (tax.Length == 0 || buyer.Length == 0) return;
-        _namesByTaxCode.TryAdd(tax, buyer);
+        var supplierName = name?.Trim() ?? string.Empty;
+        if (tax.Length == 0 || supplierName.Length == 0) return;
+        _namesByTaxCode.TryAdd(tax, supplierName);
     }
 
     /// <summary>
