@@ -25,9 +25,7 @@ public sealed class GtgtDeclarationStore
 
     public bool TryGet(int quy, int nam, out GtgtSavedPeriod? period)
     {
-        bool found = _periods.TryGetValue(Key(quy, nam), out var p);
-        period = p;
-        return found;
+        return _periods.TryGetValue(Key(quy, nam), out period);
     }
 
     /// <summary>ct43 of quarter Q−1 (0 when that quarter has no stored declaration).</summary>

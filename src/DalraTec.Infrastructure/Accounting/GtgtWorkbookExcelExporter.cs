@@ -75,11 +75,11 @@ public static class GtgtWorkbookExcelExporter
         rows.Add(new[] { "I", "HHDV mua vào 8% (được khấu trừ)", "", "", "", "" });
         // Every item keeps the section mark "I" in column 0. The two rate columns stay empty
         // because rates apply only to section II.
-        rows.AddRange(model.MuaVao.Select(r => (IReadOnlyList<string>)new[] { "I", r.Ten, Num(r.GiaTri), Num(r.Thue), "", "" }));
+        rows.AddRange(model.MuaVao.Select(r => new[] { "I", r.Ten, Num(r.GiaTri), Num(r.Thue), "", "" }));
         rows.Add(new[] { "I", "TỔNG CỘNG MUA VÀO", Num(model.TongGiaTriMuaVao), Num(model.TongThueMuaVao), "", "" });
         rows.Add(new[] { "II", "HHDV bán ra được giảm thuế (10% xuống 8%)", "", "", "", "" });
-        // The rates are cast to decimal so they use the same "0.##" text as the amounts.
-        rows.AddRange(model.BanRa.Select(r => (IReadOnlyList<string>)new[] { "II", r.Ten, Num(r.GiaTri), Num(r.ThueDuocGiam), Num((decimal)r.ThueSuatQuyDinh), Num((decimal)r.ThueSuatSauGiam) }));
+        // The rates go through Num so they use the same "0.##" text as the amounts.
+        rows.AddRange(model.BanRa.Select(r => new[] { "II", r.Ten, Num(r.GiaTri), Num(r.ThueDuocGiam), Num(r.ThueSuatQuyDinh), Num(r.ThueSuatSauGiam) }));
         rows.Add(new[] { "II", "TỔNG CỘNG BÁN RA", Num(model.TongGiaTriBanRa), Num(model.TongThueDuocGiam), "", "" });
         // Indices 2–5 are the two amount columns and the two rate columns.
         return new ExcelWorksheet("PL 204-2025-QH15", new[] { "Phần", "Tên hàng hóa, dịch vụ", "Giá trị chưa thuế", "Thuế GTGT khấu trừ / được giảm", "TS quy định (%)", "TS sau giảm (%)" }, rows, new HashSet<int> { 2, 3, 4, 5 });
