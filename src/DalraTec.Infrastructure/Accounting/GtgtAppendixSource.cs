@@ -68,7 +68,7 @@ public static class GtgtAppendixSource
     {
         // Keep each line's invoice id and the invoice's total tax alongside its RawLine —
         // see ReconcileInvoiceTaxTotals for how they're used.
-        var loaded = new List<(long InvoiceId, decimal InvoiceTotal, GtgtAppendixAggregator.RawLine Line)>();
+        var loaded = new List<(long InvoiceId, decimal InvoiceTaxTotal, GtgtAppendixAggregator.RawLine Line)>();
         if (!System.IO.File.Exists(stagingDbPath)) return new List<GtgtAppendixAggregator.RawLine>();
         using var con = new SqliteConnection("Data Source=" + stagingDbPath + ";Mode=ReadOnly");
         con.Open();
@@ -114,23 +114,23 @@ public static class GtgtAppendixSource
     // For each invoice with priced lines, top up one priced line so the lines' summed tax equals the
     // invoice's own TotalTaxAmount: the last priced line without a stored tax amount, or else the last
     // priced line. No adjustment if the totals already match or there is no priced line at all.
-    private static List<GtgtAppendixAggregator.RawLine> ReconcileInvoiceTaxTotals(List<(long InvoiceId, decimal InvoiceTotal, GtgtAppendixAggregator.RawLine Line)> loaded)
+    private static List<GtgtAppendixAggregator.RawLine> ReconcileInvoiceTaxTotals(List<(long InvoiceId, decimal InvoiceTaxTotal, GtgtAppendixAggregator.RawLine Line)> loaded)
     {
         foreach (var group in loaded.GroupBy(x => x.InvoiceId))
         {
             // Lines without a rate are left out of the sum and are never adjusted.
             var priced = group.Where(x => x.Line.TaxRate != null).ToList();
             if (priced.Count == 0) continue;
-            decimal invoiceTotal = group.First().InvoiceTotal;
+            decimal invoiceTaxTotal = group.First().InvoiceTaxTotal;
             // Example: the total is 1,005, and the priced lines carry 300 stored plus 7,000 at 10%
             // computed to 700. The gap is 5, so the 7,000 line becomes 705.
-            decimal voucherTotal = priced.Sum(x => LineTax(x.Line));
-            decimal gap = invoiceTotal - voucherTotal;
+            decimal linesTaxTotal = priced.Sum(x => LineTax(x.Line));
+            decimal gap = invoiceTaxTotal - linesTaxTotal;
             if (gap == 0m) continue;
             var lastTaxless = priced.LastOrDefault(x => x.Line.TaxAmount == null);
             // With no taxless line, LastOrDefault returns the default tuple (0, 0, null). That is
             // detected here to fall back to the last priced line.
-            var target = (lastTaxless.Line == null && lastTaxless.InvoiceId == 0 && lastTaxless.InvoiceTotal == 0m) ? priced[^1] : lastTaxless;
+            var target = (lastTaxless.Line == null && lastTaxless.InvoiceId == 0 && lastTaxless.InvoiceTaxTotal == 0m) ? priced[^1] : lastTaxless;
             // The tuple and record compare by value, so the first equal entry is replaced. Equal
             // entries are interchangeable, so the result is the same.
             var idx = loaded.IndexOf(target);

@@ -175,16 +175,16 @@ ORDER BY SourceInvoiceHeaderId, VoucherType, LineOrder;";
         {
             // A lump invoice can be a voucher-level aggregate with mixed VAT
             // rates. Split it by tax rate for the Tờ khai legs.
-            foreach (var rateLine in voucher.GroupBy(x => NormalizeRate(x.TaxRate)))
+            foreach (var rateGroup in voucher.GroupBy(x => NormalizeRate(x.TaxRate)))
             {
                 // Tax lines are never bases. Ordering by LineOrder fixes which line is last and
                 // absorbs the rounding remainder.
-                var baseLines = rateLine
+                var baseLines = rateGroup
                     .Where(x => !x.IsTaxLine)
                     .OrderBy(x => x.LineOrder)
                     .ToList();
                 var unknownAllocationBases = baseLines.Where(x => !x.IncludedTaxAmount.HasValue).ToList();
-                var taxAmount = rateLine.Where(x => x.IsTaxLine).Sum(x => x.Amount);
+                var taxAmount = rateGroup.Where(x => x.IsTaxLine).Sum(x => x.Amount);
                 var baseAmount = unknownAllocationBases.Sum(x => x.Amount);
                 decimal allocated = 0;
 

@@ -63,8 +63,8 @@ public static class GtgtPurchaseC1Lookup
             if (record.IsDeleted) { index++; continue; }
             var invoiceKey = PsInvoiceVoucherDeleter.KeyOf(record.GetString("SOHD"),
                 record.GetString("XERI"), record.GetString("MSTHUE"));
-            var account = record.GetString("MACTU").Trim();
-            if (!invoiceKeys.Contains(invoiceKey) || !roles.TryGetValue(account, out var role) ||
+            var mactu = record.GetString("MACTU").Trim();
+            if (!invoiceKeys.Contains(invoiceKey) || !roles.TryGetValue(mactu, out var role) ||
                 !role.IsPurchase())
             {
                 index++;
@@ -73,7 +73,7 @@ public static class GtgtPurchaseC1Lookup
 
             // Split C1 lines often carry the same voucher number; date/amounts
             // keep those companion lines separate.
-            var voucherKey = $"{invoiceKey}|{account}|{record.GetDate("NGAYGS"):yyyyMMdd}|" +
+            var voucherKey = $"{invoiceKey}|{mactu}|{record.GetDate("NGAYGS"):yyyyMMdd}|" +
                              $"{record.GetString("CTGS").Trim()}|{record.GetString("SOCT1").Trim()}";
             if (!byVoucher.TryGetValue(voucherKey, out var records))
                 byVoucher[voucherKey] = records = [];
@@ -88,8 +88,8 @@ public static class GtgtPurchaseC1Lookup
         {
             // Tax lines are fetched again here, sorted by LineOrder, so that each row's position
             // lines up with a record of the same index.
-            var rows = snapshots.Where(row => row.SourceInvoiceHeaderId == snapshotGroup.Key.Item1 &&
-                                              row.VoucherType == snapshotGroup.Key.Item2)
+            var rows = snapshots.Where(row => row.SourceInvoiceHeaderId == snapshotGroup.Key.SourceInvoiceHeaderId &&
+                                              row.VoucherType == snapshotGroup.Key.VoucherType)
                 .OrderBy(row => row.LineOrder).ToList();
             if (rows.All(row => row.IsTaxLine || !string.IsNullOrWhiteSpace(row.C1No))) continue;
 
@@ -98,7 +98,7 @@ public static class GtgtPurchaseC1Lookup
             var records = byVoucher
                 .Where(pair => pair.Key.StartsWith(invoiceKey + "|", StringComparison.OrdinalIgnoreCase) &&
                                roles.TryGetValue(pair.Value[0].GetString("MACTU").Trim(), out var role) &&
-                               (int)role == snapshotGroup.Key.Item2 && Matches(rows, pair.Value))
+                               (int)role == snapshotGroup.Key.VoucherType && Matches(rows, pair.Value))
                 .OrderByDescending(pair => order[pair.Key]).Select(pair => pair.Value).FirstOrDefault();
             if (records is null) continue;
             // Rows and records pair by position. Matches has already checked that both lists have

@@ -28,15 +28,15 @@ public static class GtgtStatementExcelExporter
         // The list is materialized once because it is enumerated three times: once for the rows
         // and once for each sum.
         var rows = source.ToList();
-        var partnerName = isPurchase ? "Tên người bán" : "Tên người mua";
-        var partnerTax = isPurchase ? "MST người bán" : "MST người mua";
+        var partnerNameLabel = isPurchase ? "Tên người bán" : "Tên người mua";
+        var partnerTaxLabel = isPurchase ? "MST người bán" : "MST người mua";
         var amountLabel = isPurchase
             ? "Giá trị HHDV mua vào chưa thuế"
             : "Giá trị HHDV bán ra chưa thuế";
         var headers = new[]
         {
             "STT", "Mẫu số HĐ", "Ký hiệu HĐ", "Số hóa đơn", "Ngày lập HĐ",
-            partnerName, partnerTax, amountLabel, "Thuế GTGT", "Ghi chú"
+            partnerNameLabel, partnerTaxLabel, amountLabel, "Thuế GTGT", "Ghi chú"
         };
         var dataRows = rows.Select(r => (IReadOnlyList<string>)[
             r.Index.ToString(CultureInfo.InvariantCulture),
