@@ -37,7 +37,7 @@ public sealed class MasterDataSyncService
         string psPath = Path.Combine(evbevoDataPath, $"ps{year}.DBF");
 
         var dmdvExisting = LoadDmdvExisting(dmdvPath);
-        var c1Existing = LoadC1Existing(c1Path);
+        var c1Existing = LoadC1ExistingSet(c1Path);
         // An explicit voucher code overrides the one derived from the type. It is the last segment
         // of every posted-invoice key, so a posting under a different code does not match.
         string mactu = string.IsNullOrWhiteSpace(voucherCode) ? type.ToMactu() : voucherCode.Trim();
@@ -152,9 +152,9 @@ public sealed class MasterDataSyncService
                 if (ln.IsTaxLine || string.IsNullOrWhiteSpace(ln.ItemName) || ln.InvoiceQuantity <= 0)
                     continue;
 
-                string inv = (ln.InvoiceUnit ?? string.Empty).Trim();
+                string invoiceUnit = (ln.InvoiceUnit ?? string.Empty).Trim();
                 string unit = (ln.Unit ?? string.Empty).Trim();
-                if (string.Equals(inv, unit, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(invoiceUnit, unit, StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 // For example, 10 boxes on the invoice recorded as 240 pieces gives a factor of
@@ -169,7 +169,7 @@ public sealed class MasterDataSyncService
                 // Rules are keyed by normalized item name, so a later voucher overwrites an
                 // earlier rule for the same item and the last one seen wins.
                 string key = C1ExistingLookup.NormalizeName(name);
-                rules[key] = new UnitRule(name, inv, unit, factor);
+                rules[key] = new UnitRule(name, invoiceUnit, unit, factor);
             }
         }
         return rules.Values.ToList();
@@ -375,13 +375,11 @@ public sealed class MasterDataSyncService
         foreach (var r in DbfReader.EnumerateRecords(dmdvPath))
         {
             if (r.IsDeleted) continue;
-            string id = r.GetString("MSTHUE").Trim();
-            if (!string.IsNullOrEmpty(id)) set.Add(id);
+            string taxCode = r.GetString("MSTHUE").Trim();
+            if (!string.IsNullOrEmpty(taxCode)) set.Add(taxCode);
         }
         return set;
     }
-
-    private static HashSet<string> LoadC1Existing(string c1Path) => LoadC1ExistingSet(c1Path);
 
     private static HashSet<string> LoadAccountedKeys(string psPath)
     {
