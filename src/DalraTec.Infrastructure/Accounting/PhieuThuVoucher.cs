@@ -94,8 +94,8 @@ public static class PhieuThuVoucherReader
                 // dish lines can still supply the name.
                 if (customerName.Length == 0)
                 {
-                    string hT = r.GetString("HOTEN1").Trim();
-                    customerName = hT.Length > 0 ? hT : r.GetString("DONVI1").Trim();
+                    string hoTen = r.GetString("HOTEN1").Trim();
+                    customerName = hoTen.Length > 0 ? hoTen : r.GetString("DONVI1").Trim();
                 }
                 string mathang = r.GetString("MATHANG").Trim();
                 decimal sl = r.GetDecimal("SOLUONG");

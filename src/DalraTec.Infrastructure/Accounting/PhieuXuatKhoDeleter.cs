@@ -22,13 +22,13 @@ public static class PhieuXuatKhoDeleter
         var indices = new List<int>();
         // The counter advances for every record, deleted ones included, so indices are positions
         // in file order.
-        int rec = 0;
+        int index = 0;
         foreach (var r in DbfReader.EnumerateRecords(psPath))
         {
             if (!r.IsDeleted && r.GetString("MACTU").Trim() == finishedGoodsCode
                 && r.GetDate("NGAYGS") is { } d && d == date)
-                indices.Add(rec);
-            rec++;
+                indices.Add(index);
+            index++;
         }
         if (indices.Count == 0)
             return (0, null);
@@ -43,7 +43,7 @@ public static class PhieuXuatKhoDeleter
     }
 
     /// <summary>Có phiếu xuất kho thành phẩm nào trong ps{year}.dbf ngày <paramref name="date"/>? Trả số phiếu + loại.</summary>
-    public static (string Voso, string Rep)? FindExisting(string evbevoDataPath, int year, DateOnly date)
+    public static (string SoCt1, string Ctgs)? FindExisting(string evbevoDataPath, int year, DateOnly date)
     {
         string psPath = Path.Combine(evbevoDataPath, $"ps{year}.DBF");
         string? finishedGoodsCode = FinishedGoodsVoucherMapping.Resolve(evbevoDataPath, year);
