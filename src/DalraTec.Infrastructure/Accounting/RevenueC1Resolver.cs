@@ -69,25 +69,25 @@ public static class RevenueC1Resolver
         var names = ItemNameAliases(itemName);
 
         // Exact name hit in exactly one candidate's C1 master.
-        var goodsMatches = candidates
+        var exactMatches = candidates
             .Where(a => TryGetLookup(lookups, a, out var lk)
                         && names.Any(n => lk.TryExactByName(n, out _)))
             .ToList();
-        if (goodsMatches.Count == 1)
+        if (exactMatches.Count == 1)
         {
-            return goodsMatches[0];
+            return exactMatches[0];
         }
 
         // Looser TryMatchByName pass, reached only when exact names hit no candidate or both; a
         // tie here also falls back.
-        var exactMatches = candidates
+        var looseMatches = candidates
             .Where(a => TryGetLookup(lookups, a, out var lk) && names.Any(n => lk.TryMatchByName(n, out _)))
             .ToList();
 
-        return exactMatches.Count == 1 ? exactMatches[0] : fallbackAccount;
+        return looseMatches.Count == 1 ? looseMatches[0] : fallbackAccount;
     }
 
-    /// <summary>Full resolver result for UI/batch-preview callers (Shared 6.14.6).</summary>
+    /// <summary>Full resolver result for UI/batch-preview callers.</summary>
     public static Result Resolve(
         string itemName,
         C1StockLookup lookup,

@@ -1,6 +1,6 @@
 namespace DalraTec.Infrastructure.Accounting;
 
-/// <summary>Classifies a sales ``Phương thức thanh toán`` into the sales debit account (1112 vs 1121). Shared rules 7.7.3.</summary>
+/// <summary>Classifies a sales ``Phương thức thanh toán`` into the sales debit account (1112 vs 1121).</summary>
 public static class SalesPaymentClassifier
 {
     /// <summary>True for bank-transfer labels (Chuyển khoản, CK), false for Tiền mặt/Cash/other.</summary>
