@@ -18,11 +18,11 @@ public static class PsWarehouseVoucherDeleter
         if (!File.Exists(psPath) || vouchers.Count == 0)
             return (0, null!);
 
-        var issueMactu = FinishedGoodsVoucherMapping.ResolveForPs(psPath);
+        var finishedGoodsMactu = FinishedGoodsVoucherMapping.ResolveForPs(psPath);
         // The whole batch is rejected before anything is touched if any voucher is not a 06 issue
         // or the mapped finished-goods code.
         if (vouchers.Any(voucher => voucher.Mactu != PsWarehouseVoucherReader.InventoryIssueMactu
-            && voucher.Mactu != issueMactu))
+            && voucher.Mactu != finishedGoodsMactu))
         {
             throw new ArgumentException(
                 "Chỉ được xóa phiếu xuất kho 06 hoặc mã xuất kho thành phẩm đã ánh xạ.",

@@ -113,8 +113,7 @@ public static class PsWarehouseVoucherReader
         if (invoice.Length == 0 && key.Mactu == InventoryIssueMactu
             && key.SoCt1.EndsWith("XK", StringComparison.OrdinalIgnoreCase))
         {
-            var trimmed = key.SoCt1;
-            invoice = trimmed[..^2].Trim();
+            invoice = key.SoCt1[..^2].Trim();
         }
 
         // Scans lines in order, checking HOTEN1, HOTEN2, then DONVI on each, and the first

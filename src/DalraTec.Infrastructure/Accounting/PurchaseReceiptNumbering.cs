@@ -79,20 +79,20 @@ public static class PurchaseReceiptNumbering
                     // Reuses the base of the first posted receipt at or after this invoice with a
                     // letter appended. A posted PN5 dated later yields PN5A, or PN5B if PN5A is
                     // taken.
-                    var prior = anchors
+                    var anchorBase = anchors
                         .FirstOrDefault(candidate =>
                             candidate.Date > header.InvoiceDate ||
                             (candidate.Date == header.InvoiceDate &&
                              InvoiceNumberComparer.Instance.Compare(candidate.InvoiceNumber, header.InvoiceNumber) >= 0))
                         ?.Base;
-                    if (prior is not null)
+                    if (anchorBase is not null)
                     {
                         var suffixIndex = 1;
                         // HashSet.Add returns false for a taken number, so the loop both finds a
                         // free number and reserves it.
                         do
                         {
-                            number = prior + LetterSuffix(suffixIndex++);
+                            number = anchorBase + LetterSuffix(suffixIndex++);
                         } while (!used.Add(CanonicalNumber(number)));
                     }
                     else

@@ -121,12 +121,12 @@ public static class VoucherCodeConfiguration
         // A code with sales already posted this year cannot be dropped. The check runs against the
         // current set, whether saved or default.
         IReadOnlyDictionary<string, int> posted = PostedSalesCounts(folder, year);
-        List<string> removable = SalesSourceCodes(folder, year)
+        List<string> unremovable = SalesSourceCodes(folder, year)
             .Where(code => !selected.Contains(code, StringComparer.OrdinalIgnoreCase) && posted.GetValueOrDefault(code) > 0)
             .ToList();
-        if (removable.Count > 0)
+        if (unremovable.Count > 0)
             throw new InvalidOperationException(
-                $"Không thể bỏ mã đã có phiếu bán trong năm: {string.Join(", ", removable)}. Giữ mã này để lịch sử xuất kho vẫn nhận diện được.");
+                $"Không thể bỏ mã đã có phiếu bán trong năm: {string.Join(", ", unremovable)}. Giữ mã này để lịch sử xuất kho vẫn nhận diện được.");
 
         // Nothing is written unless every check passes.
         SaveJson(CompanyDataLayout.ConfigFile(folder, YearScopedConfig.FileName(SalesFile, year)), selected);

@@ -78,14 +78,14 @@ public sealed class VoucherCommitService
 
         // One invoice is one unit: every voucher line belongs to a key while
         // missing header data stays per-record so one malformed voucher is rejected.
-        var existingInvoiceKeys = toCommit.Select(v => PsInvoiceVoucherDeleter.KeyOf(v.InvoiceNumber, v.InvoiceSymbol, v.CustomerTaxCode))
+        var incomingInvoiceKeys = toCommit.Select(v => PsInvoiceVoucherDeleter.KeyOf(v.InvoiceNumber, v.InvoiceSymbol, v.CustomerTaxCode))
             .Where(key => key.Replace("|", "").Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var existingIndexesByInvoice = new Dictionary<string, List<int>>(StringComparer.OrdinalIgnoreCase);
         var recordIndex = 0;
         foreach (var record in DbfReader.EnumerateRecords(psPath))
         {
             var key = PsInvoiceVoucherDeleter.KeyOf(record.GetString("SOHD"), record.GetString("XERI"), record.GetString("MSTHUE"));
-            if (!record.IsDeleted && existingInvoiceKeys.Contains(key))
+            if (!record.IsDeleted && incomingInvoiceKeys.Contains(key))
             {
                 if (!existingIndexesByInvoice.TryGetValue(key, out var indexes))
                     existingIndexesByInvoice[key] = indexes = [];
@@ -108,7 +108,7 @@ public sealed class VoucherCommitService
                 // fails alone.
                 return (key, key.Replace("|", "").Length == 0 ? v : null);
             });
-        var committed = 0;
+        var completed = 0;
 
         foreach (var group in groupedVouchers)
         {
@@ -203,10 +203,10 @@ public sealed class VoucherCommitService
             // counts processed vouchers, not successes.
             foreach (var voucher in batch)
             {
-                committed++;
+                completed++;
                 progress?.Report(new CommitProgress
                 {
-                    Completed = committed,
+                    Completed = completed,
                     Total = toCommit.Count,
                     CurrentInvoiceId = voucher.SourceInvoiceHeaderId,
                     Status = voucher.Status,
