@@ -101,7 +101,7 @@ public static class VthhImportPlanner
                 // New item: the report's own Mã wins when it fits and nothing else
                 // holds it; otherwise a code is generated from the name.
                 code = reportCode.Length > 0
-                       && reportCode.Length <= 8
+                       && reportCode.Length <= C1ManagerService.MaxCodeLength
                        && !taken.Contains(reportCode)
                     ? reportCode
                     : C1CodeGenerator.FromItemName(ten, taken, prefix);

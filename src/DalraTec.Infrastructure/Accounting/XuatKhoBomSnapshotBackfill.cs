@@ -21,7 +21,7 @@ public static class XuatKhoBomSnapshotBackfill
         DateOnly date,
         out DishBomStore bom,
         out string reason,
-        string issueMactu = "10",
+        string issueMactu = XuatKhoHistoryReader.IssueMactu,
         IReadOnlySet<string>? salesCodes = null)
     {
         bom = new DishBomStore();
@@ -32,7 +32,7 @@ public static class XuatKhoBomSnapshotBackfill
         // key are summed; for example, lines of 3 and 2 portions give 5.
         var sales = PhieuThuVoucherReader.Build(psRecords, year, date, salesCodes)
             .SelectMany(v => v.DishLines)
-            .Where(x => x.TkCo == "5112")
+            .Where(x => x.TkCo == XuatKhoHistoryReader.ThanhPhamRevenueAccount)
             .Select(x => new { Line = x, Mapped = XuatKhoDishMapping.Resolve(x, dishCatalog) })
             .GroupBy(x => x.Mapped.GroupKey, StringComparer.OrdinalIgnoreCase)
             .Select(g => new
