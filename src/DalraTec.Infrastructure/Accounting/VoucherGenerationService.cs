@@ -37,8 +37,7 @@ public sealed class VoucherGenerationService
         var result = new List<AccountingVoucher>(invoices.Count);
         foreach (var inv in invoices)
         {
-            var v = BuildVoucher(inv, rule, year, tkLookup, c1Lookup, c1Prefixes, nameAbbreviations, psHistory, unitRules, c1Dvt, companyRules, revenueMap, revenueLookups, companyCreditRules, purchaseMap, purchaseLookups, vatIncludedInPurchaseGoods, companySettings, suppliers);
-            result.Add(v);
+            result.Add(BuildVoucher(inv, rule, year, tkLookup, c1Lookup, c1Prefixes, nameAbbreviations, psHistory, unitRules, c1Dvt, companyRules, revenueMap, revenueLookups, companyCreditRules, purchaseMap, purchaseLookups, vatIncludedInPurchaseGoods, companySettings, suppliers));
         }
         return result;
     }
@@ -75,12 +74,12 @@ public sealed class VoucherGenerationService
         // the last breakdown with a rate, or to the last one.
         if ((includeVatInGoods || hasPurchaseDiscount) && inv.TotalTaxAmount != 0m)
         {
-            var reportedTax = inv.TotalTaxAmount - taxBreakdowns.Sum(x => x.TaxAmount);
-            if (reportedTax != 0m)
+            var difference = inv.TotalTaxAmount - taxBreakdowns.Sum(x => x.TaxAmount);
+            if (difference != 0m)
             {
                 var index = taxBreakdowns.FindLastIndex(x => x.TaxRate.HasValue);
                 if (index < 0) index = taxBreakdowns.Count - 1;
-                taxBreakdowns[index] = taxBreakdowns[index] with { TaxAmount = taxBreakdowns[index].TaxAmount + reportedTax };
+                taxBreakdowns[index] = taxBreakdowns[index] with { TaxAmount = taxBreakdowns[index].TaxAmount + difference };
             }
         }
         var totalTax = taxBreakdowns.Sum(x => x.TaxAmount);
@@ -194,12 +193,12 @@ public sealed class VoucherGenerationService
                 // A unit rule applies only with a positive factor and when its FromUnit matches
                 // the invoice unit, trimmed and case-insensitive.
                 if (unitRules != null &&
-                    unitRules.TryGet(line.ItemName, out var rule2) &&
-                    rule2.Factor > 0m &&
-                    string.Equals((rule2.FromUnit ?? string.Empty).Trim(), invoiceUnit.Trim(), StringComparison.OrdinalIgnoreCase))
+                    unitRules.TryGet(line.ItemName, out var unitRule) &&
+                    unitRule.Factor > 0m &&
+                    string.Equals((unitRule.FromUnit ?? string.Empty).Trim(), invoiceUnit.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
-                    quantity = invoiceQuantity * rule2.Factor;
-                    unit = rule2.ToUnit;
+                    quantity = invoiceQuantity * unitRule.Factor;
+                    unit = unitRule.ToUnit;
                 }
                 else
                 {
@@ -509,11 +508,11 @@ public sealed class VoucherGenerationService
         }
 
         var amounts = new decimal[lines.Count];
-        var totalNet = invoice.TotalAmount != 0m ? invoice.TotalAmount : ComputeTotalBeforeTax(invoice, totalTax) + totalTax;
+        var invoiceTotal = invoice.TotalAmount != 0m ? invoice.TotalAmount : ComputeTotalBeforeTax(invoice, totalTax) + totalTax;
         for (var i = 0; i < lines.Count; i++)
             amounts[i] = Math.Round(SignedLineAmount(lines[i]) + allocatedTax[i], 0, MidpointRounding.AwayFromZero);
 
-        var difference = totalNet - amounts.Sum();
+        var difference = invoiceTotal - amounts.Sum();
         if (lines.Any(IsDiscountLine) && Math.Abs(difference) > Math.Max(5m, lines.Count * 2m))
             throw new System.IO.InvalidDataException(
                 $"Hóa đơn {invoice.InvoiceNumber} có chênh lệch {difference:N0} đồng sau khi trừ chiết khấu; cần kiểm tra lại dữ liệu hóa đơn.");
@@ -569,8 +568,8 @@ public sealed class VoucherGenerationService
             if (IsDiscountLine(lines[i])) continue;
             amounts[i] = Math.Round(netAmounts[i] + allocatedTax[i], 0, MidpointRounding.AwayFromZero);
         }
-        var totalNet = invoice.TotalAmount != 0m ? invoice.TotalAmount : ComputeTotalBeforeTax(invoice, totalTax) + totalTax;
-        var difference = totalNet - amounts.Sum();
+        var invoiceTotal = invoice.TotalAmount != 0m ? invoice.TotalAmount : ComputeTotalBeforeTax(invoice, totalTax) + totalTax;
+        var difference = invoiceTotal - amounts.Sum();
         var goodsCount = Enumerable.Range(0, lines.Count).Count(i => !IsDiscountLine(lines[i]));
         if (Math.Abs(difference) > Math.Max(5m, goodsCount * 2m))
             throw new System.IO.InvalidDataException(
