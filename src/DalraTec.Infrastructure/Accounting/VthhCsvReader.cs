@@ -96,7 +96,7 @@ public static class VthhCsvReader
         }
 
         var header = rows[headerIdx];
-        int iMa = -1, iTen = -1, iNg = -1, iDvt = -1, iKho = -1, iQty = -1, iAmt = -1;
+        int iMa = -1, iTen = -1, iTinhChat = -1, iDvt = -1, iKho = -1, iQty = -1, iAmt = -1;
         for (var c = 0; c < header.Count; c++)
         {
             var h = header[c].Trim().ToLowerInvariant();
@@ -109,7 +109,7 @@ public static class VthhCsvReader
             if (iTen < 0 && h.Contains("tên")) { iTen = c; continue; }
 
             // "chất" alone already covers "tính chất".
-            if (iNg < 0 && (h.Contains("tính chất") || h.Contains("chất"))) { iNg = c; continue; }
+            if (iTinhChat < 0 && (h.Contains("tính chất") || h.Contains("chất"))) { iTinhChat = c; continue; }
 
             if (iDvt < 0 && (h.Contains("đvt") || h.Contains("đơn vị"))) { iDvt = c; continue; }
 
@@ -143,7 +143,7 @@ public static class VthhCsvReader
             result.Add(new VthhRow(
                 Get(iMa),
                 ten,
-                Get(iNg),
+                Get(iTinhChat),
                 Get(iDvt),
                 Get(iKho),
                 ParseNum(Get(iQty), decimalComma),

@@ -64,14 +64,14 @@ public sealed class XuatKhoDoneStore
                 var key = PsInvoiceVoucherDeleter.KeyOf(record.GetString("SOHD"), record.GetString("XERI"), record.GetString("MSTHUE"));
                 if (!keyMap.TryGetValue(key, out var currentKey)) continue;
                 if (record.GetDate("NGAYGS") is not { } date) continue;
-                var accountCode = record.GetString("MACTU").Trim();
+                var mactu = record.GetString("MACTU").Trim();
                 var ctgs = record.GetString("CTGS").Trim();
-                var voucher = record.GetString("SOCT1").Trim();
+                var soCt1 = record.GetString("SOCT1").Trim();
                 // With index 3 the key reads "3|yyyyMMdd|MACTU|CTGS|SOCT1". The second candidate
                 // drops MACTU unless CTGS is "0". In that case it repeats the first key, which the
                 // set ignores.
-                AddCandidate($"{index}|{date:yyyyMMdd}|{accountCode}|{ctgs}|{voucher}", currentKey);
-                AddCandidate(ctgs == "0" ? $"{index}|{date:yyyyMMdd}|{accountCode}|{ctgs}|{voucher}" : $"{index}|{date:yyyyMMdd}|{ctgs}|{voucher}", currentKey);
+                AddCandidate($"{index}|{date:yyyyMMdd}|{mactu}|{ctgs}|{soCt1}", currentKey);
+                AddCandidate(ctgs == "0" ? $"{index}|{date:yyyyMMdd}|{mactu}|{ctgs}|{soCt1}" : $"{index}|{date:yyyyMMdd}|{ctgs}|{soCt1}", currentKey);
             }
         }
         var migrated = false;

@@ -37,7 +37,7 @@ public static class XuatKhoHistoryReader
         salesCodes ??= SalesMactu;
         // The first issue record on a date keeps its CTGS and SOCT1. Later records on that date
         // only raise the count.
-        var issued = new Dictionary<DateOnly, (string CtGs, string Socti, int Count)>();
+        var issued = new Dictionary<DateOnly, (string Ctgs, string SoCt1, int Count)>();
         var issueDateOrder = new List<DateOnly>();
         var revenueDates = new HashSet<DateOnly>();
 
@@ -55,7 +55,7 @@ public static class XuatKhoHistoryReader
                     issueDateOrder.Add(date);
                 }
                 else
-                    issued[date] = (info.CtGs, info.Socti, info.Count + 1);
+                    issued[date] = (info.Ctgs, info.SoCt1, info.Count + 1);
                 // An issue record is never also counted as revenue.
                 continue;
             }
@@ -73,7 +73,7 @@ public static class XuatKhoHistoryReader
 
         // Days are listed newest first, whatever order they appeared in the file.
         var issuedDays = issueDateOrder
-            .Select(d => new IssuedDayInfo(d, issued[d].CtGs, issued[d].Socti, issued[d].Count))
+            .Select(d => new IssuedDayInfo(d, issued[d].Ctgs, issued[d].SoCt1, issued[d].Count))
             .OrderByDescending(x => x.Date)
             .ToList();
 
