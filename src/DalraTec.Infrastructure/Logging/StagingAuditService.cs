@@ -6,7 +6,7 @@ using DalraTec.Domain.Interfaces;
 namespace DalraTec.Infrastructure.Logging;
 
 /// <summary>
-/// RC-D10d: Audit log service ghi vào staging_db thay vì ACC database.
+/// Audit log service ghi vào staging_db thay vì ACC database.
 /// Log + Audit cho export/import.
 /// </summary>
 public class StagingAuditService : IAuditService
@@ -22,7 +22,7 @@ public class StagingAuditService : IAuditService
 
     public async Task LogAsync(SyncLog log, CancellationToken ct = default)
     {
-        // RC-D10d: SyncLog → staging_db.SYNC_LOG
+        // SyncLog → staging_db.SYNC_LOG
         log.MachineName ??= Environment.MachineName;
         log.UserName ??= Environment.UserName;
 
@@ -58,7 +58,7 @@ public class StagingAuditService : IAuditService
 
     public async Task AuditAsync(AuditLog audit, CancellationToken ct = default)
     {
-        // RC-D10d: AuditLog → staging_db.AUDIT_LOG
+        // AuditLog → staging_db.AUDIT_LOG
         audit.MachineName ??= Environment.MachineName;
         audit.UserName ??= Environment.UserName;
 
