@@ -57,12 +57,12 @@ public static class InvoiceAmountRepair
                 // FixHeader runs the before-tax and tax updates first because its total fallback
                 // is built from those freshly written values.
                 bool headerChanged = FixHeader(header, detail);
-                int li = FixLines(header, detail);
-                int ti = FixTaxes(header, detail);
+                int linesChanged = FixLines(header, detail);
+                int taxesChanged = FixTaxes(header, detail);
 
                 if (headerChanged) headersFixed++;
-                linesFixed += li;
-                taxesFixed += ti;
+                linesFixed += linesChanged;
+                taxesFixed += taxesChanged;
             }
 
             // A failure or cancellation in a later batch leaves the batches already saved in
@@ -74,28 +74,28 @@ public static class InvoiceAmountRepair
         return new InvoiceAmountRepairResult(headersFixed, linesFixed, taxesFixed);
     }
 
-    private static bool FixHeader(InvoiceHeader header, JObject list)
+    private static bool FixHeader(InvoiceHeader header, JObject detail)
     {
         bool changed = false;
 
-        if (JsonNumber.TryRead(list["tgtcthue"], out var before) && header.TotalAmountBeforeTax != before)
+        if (JsonNumber.TryRead(detail["tgtcthue"], out var before) && header.TotalAmountBeforeTax != before)
         {
             header.TotalAmountBeforeTax = before;
             changed = true;
         }
-        if (JsonNumber.TryRead(list["tgtthue"], out var tax) && header.TotalTaxAmount != tax)
+        if (JsonNumber.TryRead(detail["tgtthue"], out var tax) && header.TotalTaxAmount != tax)
         {
             header.TotalTaxAmount = tax;
             changed = true;
         }
         // When tgtttbso reads as 0 and a positive before-tax exists, the total is derived, e.g.
         // 1,000,000 + 100,000 = 1,100,000.
-        var total = JsonNumber.Read(list["tgtttbso"]);
+        var total = JsonNumber.Read(detail["tgtttbso"]);
         if (total == 0 && header.TotalAmountBeforeTax > 0)
             total = header.TotalAmountBeforeTax + header.TotalTaxAmount;
         // TotalAmount is written only when tgtttbso is present or the fallback gave a non-zero
         // value.
-        if (JsonNumber.TryRead(list["tgtttbso"], out _) || total != 0)
+        if (JsonNumber.TryRead(detail["tgtttbso"], out _) || total != 0)
         {
             if (header.TotalAmount != total)
             {
